@@ -1,0 +1,9 @@
+namespace Veldevik.Scripter.Debugger
+{
+    class ScriptDebuggerLog
+    {
+        public void Log(string message)
+        {
+        }
+    }
+}
