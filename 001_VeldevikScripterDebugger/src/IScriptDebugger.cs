@@ -5,9 +5,6 @@ using Microsoft.Samples.Debugging.CorDebug;
 using System.Threading;
 
 using System.Threading.Tasks;
-using Veldevik.Scripter.Debugger.Compilers.VB;
-using Veldevik.Scripter.Debugger.Compilers.CS;
-using Veldevik.Scripter.Debugger.Compilers.JS;
 using Microsoft.Samples.Debugging.CorDebug.NativeApi;
 
 

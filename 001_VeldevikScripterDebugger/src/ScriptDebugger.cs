@@ -15,7 +15,6 @@ using Veldevik.Scripter.Debugger;
 using Microsoft.Samples.Debugging.CorDebug;
 using Microsoft.Samples.Debugging.CorDebug.NativeApi;
 using Microsoft.Samples.Debugging.MdbgEngine;
-using Microsoft.Samples.Debugging.Native;
 using Microsoft.Win32.SafeHandles;
 using Veldevik.Scripter.Debugger.ExpressionEvaluation;
 
@@ -111,7 +110,7 @@ namespace Veldevik.Scripter.Debugger
                 }
 
                 var path = Path.Combine(
-                    Environment.GetEnvironmentVariable("TEMP"),
+                    Environment.GetEnvironmentVariable("TEMP") ?? Path.GetTempPath(),
                     ScriptConsts.DefaultModuleGeneratedDirectory);
 
                 if (!Directory.Exists(path))
@@ -247,22 +246,22 @@ namespace Veldevik.Scripter.Debugger
                 if (expressionEvaluationService == null)
                 {
                     var language = ScriptRun?.ScriptLanguage ?? ScriptLanguage.CSharp;
-                    switch (ScriptRun.ScriptLanguage)
+                    switch (language)
                     {
                         case ScriptLanguage.CSharp:
-                        case ScriptLanguage.CSharpXml:
                             expressionEvaluationService = new ExpressionEvaluation.Roslyn.ExpressionEvaluationServiceCSharp(
                                 debuggeeProcess,
                                 TryGetCurrentManagedFrameForExpressionEvaluation,
-                                Log);
+                                Log,
+                                ScopeResolutionService);
                             break;
 
                         case ScriptLanguage.VisualBasic:
-                        case ScriptLanguage.VisualBasicXml:
                             expressionEvaluationService = new ExpressionEvaluation.Roslyn.ExpressionEvaluationServiceVisualBasic(
                                 debuggeeProcess,
                                 TryGetCurrentManagedFrameForExpressionEvaluation,
-                                Log);
+                                Log,
+                                ScopeResolutionService);
                             break;
 
                         default:
@@ -1273,6 +1272,8 @@ namespace Veldevik.Scripter.Debugger
                     return ExecutionStopReason.Break;
                 case ExecutionPositionChangeReason.ExceptionUnhandled:
                     return ExecutionStopReason.ExceptionUnhandled;
+                case ExecutionPositionChangeReason.ExceptionOccured:
+                    return ExecutionStopReason.ExceptionOccured;
                 case ExecutionPositionChangeReason.StepComplete:
                     return ExecutionStopReason.StepOver;
                 default:
@@ -1386,6 +1387,7 @@ namespace Veldevik.Scripter.Debugger
         private void Initialize()
         {
             expressionEvaluationService = null;
+            legacyEvaluatorAdapter = null;
             currentFrameIndex = null;
             failedOnUnhandledException = false;
             processReset = false;

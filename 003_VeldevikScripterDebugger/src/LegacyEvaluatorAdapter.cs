@@ -94,7 +94,7 @@ namespace Veldevik.Scripter.Debugger
                             {
                                 var children = expressionEvaluationService.EvaluateChildren(
                                     request.Expression,
-                                    Scripter.Debugger.ExpressionEvaluation.EvaluationOptions.ShowStaticMembers,
+                                    Scripter.Debugger.ExpressionEvaluation.EvaluationOptions.LegacyAllMembersMode,
                                     cancellationToken);
 
                                 result.Children = children.Select(MakeResultItem).ToArray();
@@ -133,11 +133,11 @@ namespace Veldevik.Scripter.Debugger
         {
             switch (debugger.State)
             {
-                case DebuggerState.NotRunning:
+                case DebuggerState.NotStarted:
                 case DebuggerState.Starting:
                     return ErrorMessages.UnableToEvaluteExpressionWhenNotStarted;
 
-                case DebuggerState.Running:
+                case DebuggerState.Started:
                     return ErrorMessages.UnableToEvaluteExpressionWhileRunning;
             }
 

@@ -134,7 +134,7 @@ namespace Veldevik.Scripter.Debugger
             }
         }
 
-        public class ScriptDebuggerRemoteControl : IScriptDebuggerRemoteControl,
+        public class ScriptDebuggerRemoteControl : IScriptRemoteControl,
             IScriptDebuggerRemoteControlClientCallback
         {
             private IScriptDebuggerRemoteControlServer server;
@@ -192,6 +192,7 @@ namespace Veldevik.Scripter.Debugger
                 lock (startDebugDelegates)
                 {
                     startDebugDelegates[requestId]();
+                    startDebugDelegates.Remove(requestId);
                 }
             }
 

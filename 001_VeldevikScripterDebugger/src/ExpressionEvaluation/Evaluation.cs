@@ -39,7 +39,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
         public static bool IsFormatSupported(string expression) =>
             EvaluationFormatSpecifiersService.IsSpecifierPresent(expression, FormatSpecifier);
 
-        public static EvaluationResult TryMakeEnumerableResultsNode(IEvaluationProviderSite site, string expression, MDbgValue value)
+        public static EvaluationResult TryMakeEnumerableResultsNode(IEvaluationProviderSite site, string expression, DebuggerValue value)
         {
             if (value.IsArrayType)
             {

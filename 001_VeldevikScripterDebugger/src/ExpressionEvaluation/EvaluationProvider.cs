@@ -5,7 +5,7 @@ using Veldevik.Common;
 
 namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
 {
-	internal abstract class EvaluationProvider
+	internal abstract class EvaluationProvider : IEvaluationProvider
 	{
 		protected EvaluationProvider(IEvaluationProviderSite site)
 		{
@@ -22,7 +22,12 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
 				expression, Site.EvaluateExpression(expression));
 		}
 
-		protected virtual MDbgValue GetParentValue(string expression, out IEnumerable<EvaluationResult> errorResult)
+		public virtual Result<DebuggerValue> EvaluateValue(string expression)
+		{
+			return Site.EvaluateExpression(expression);
+		}
+
+		protected virtual DebuggerValue GetParentValue(string expression, out IEnumerable<EvaluationResult> errorResult)
 		{
 			errorResult = null;
 

@@ -9,7 +9,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
 			this.site = site;
 		}
 
-		public EvaluationProvider CreateProvider(string expression, EvaluationOptions options)
+		public EvaluationProvider CreateProvider(string expression, EvaluationOptions options = EvaluationOptions.None)
 		{
 			if ((options & EvaluationOptions.LegacyAllMembersMode) != 0)
 			{

@@ -30,7 +30,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
         /// <param name="value">The value to test.</param>
         /// <param name="allowedAttributes">The attributes to test.</param>
         /// <returns>Returns true if value has any of the given members; otherwise returns false.</returns>
-        bool HasMembers(MDbgValue value, EvaluatedMemberAttributes allowedAttributes);
+        bool HasMembers(DebuggerValue value, EvaluatedMemberAttributes allowedAttributes);
 
         /// <summary>
         /// Gets the members of the MDbgValue that passes given conditions.
@@ -42,7 +42,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
         /// <returns>A collection of MDbgValues that represents members of the specified value.</returns>
         IEnumerable<EvaluationResult> EvaluateMembersOrArrayElements(
             string expression,
-            MDbgValue value,
+            DebuggerValue value,
             EvaluatedMemberAttributes allowedAttributes,
             Func<FieldInfo, bool>? fieldPredicate = null,
             Func<MethodInfo, bool>? methodPredicate = null);
@@ -52,7 +52,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
         /// </summary>
         /// <param name="expression">The expression to evaluate.</param>
         /// <returns>The MdbgValue of the evaluated expression.</returns>
-        Result<MDbgValue> EvaluateExpression(string expression);
+        Result<DebuggerValue> EvaluateExpression(string expression);
 
         /// <summary>
         /// Gets evaluation result of the result of the MDbgValue evaluation.
@@ -60,14 +60,14 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
         /// <param name="expression">The expression that produced the result.</param>
         /// <param name="mv">The evaluation result.</param>
         /// <returns>An instance of EvaluationResult that contains information about the expression evaluation.</returns>
-        EvaluationResult GetExpressionEvaluationResult(string expression, Result<MDbgValue> mv);
+        EvaluationResult GetExpressionEvaluationResult(string expression, Result<DebuggerValue> mv);
 
         /// <summary>
         /// Gets the type of the given value.
         /// </summary>
         /// <param name="value">The value from which to get the type.</param>
         /// <returns>The type of the value.</returns>
-        Type GetValueType(MDbgValue value);
+        Type GetValueType(DebuggerValue value);
 
         /// <summary>
         /// Ensures that the named assembly is loaded into the process that is being
@@ -75,11 +75,16 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
         /// </summary>
         /// <param name="assemblyName">The name of the assembly to ensure is loaded.</param>
         void EnsureAssemblyLoadedToProcess(AssemblyName assemblyName);
+
+        /// <summary>
+        /// Gets the expression, in the script's language, that creates an object of a class.
+        /// </summary>
+        string GetObjectCreationExpression(string className, string parameterList);
     }
 
     internal interface IMemberAccessExpressionBuilder
     {
-        string MakeArrayElementAccessExpression(string arrayExpression, int index);
+        string MakeArrayElementAccessExpression(string arrayExpression, int[] indices);
 
         string MakeMemberAccessExpression(string left, string right);
     }

@@ -13,7 +13,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
 		{
 		}
 
-		public static bool IsValueSupported(IEvaluationProviderSite site, MDbgValue value)
+		public static bool IsValueSupported(IEvaluationProviderSite site, DebuggerValue value)
 		{
 			if (value.IsArrayType)
 			{

@@ -85,7 +85,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
 			return new GroupEvaluationResult(NonPublicInstanceMembersProvider.AddFormatSpecifierToExpression(expression), "Non-Public members", null, "NonPublicMembers");
 		}
 
-		private IEnumerable<EvaluationResult> GetPrivateWinFormsControlFields(string expression, MDbgValue value)
+		private IEnumerable<EvaluationResult> GetPrivateWinFormsControlFields(string expression, DebuggerValue value)
 		{
 			// Check if value is descendant of System.Windows.Forms.Form type
 			if (!IsTypeDevivedFrom(Site.GetValueType(value), "System.Windows.Forms.Form"))

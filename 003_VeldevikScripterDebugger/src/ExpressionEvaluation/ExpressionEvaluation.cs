@@ -38,7 +38,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
             {
                 await this.dispatcher.ExecuteCommandInDebuggerThreadAndMarshalException(() =>
                 {
-                    if (this.debugger.State != DebuggerState.Break)
+                    if (this.debugger.State != DebuggerState.Paused)
                         throw new Exception("Cannot set expression value when debuggee is running.");
 
                     result = this.expressionEvaluationService().SetExpressionValue(leftSideExpression, rightSideExpression, cancellationToken);
@@ -63,7 +63,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
             {
                 await this.dispatcher.ExecuteCommandInDebuggerThreadAndMarshalException(() =>
                 {
-                    if (this.debugger.State != DebuggerState.Break)
+                    if (this.debugger.State != DebuggerState.Paused)
                         throw new Exception("Cannot evaluate expression when debuggee is running.");
 
                     result = this.expressionEvaluationService().EvaluateExpression(expression, cancellationToken);
@@ -88,7 +88,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
             {
                 await this.dispatcher.ExecuteCommandInDebuggerThreadAndMarshalException(() =>
                 {
-                    if (this.debugger.State != DebuggerState.Break)
+                    if (this.debugger.State != DebuggerState.Paused)
                         throw new Exception("Cannot evaluate expression when debuggee is running.");
 
                     result = this.expressionEvaluationService().EvaluateChildren(expression, EvaluationOptions.None, cancellationToken);
@@ -111,8 +111,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
             if (this.debugger?.ScriptRun is null)
                 return null;
 
-            var isVisualBasic = this.debugger.ScriptRun.ScriptLanguage == ScriptLanguage.Visual_Basic ||
-                                this.debugger.ScriptRun.ScriptLanguage == ScriptLanguage.Visual_Basic_Net;
+            var isVisualBasic = this.debugger.ScriptRun.ScriptLanguage == ScriptLanguage.VisualBasic;
 
             if (keyConfiguration is null)
             {

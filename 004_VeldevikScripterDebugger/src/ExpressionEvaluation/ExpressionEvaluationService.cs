@@ -828,7 +828,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
             }
 
             return new ValueEvaluationResult(expression, mv.Name, metadata, ObjectToString(o, mv),
-                mv.IsArrayType || (IsComplexType(mv) && ((IEvaluationProviderSite)this).HasMembers(new CorDebugValue(mv), EvaluatedMemberAttributes.InstanceMember | EvaluatedMemberAttributes.StaticMember | EvaluatedMemberAttributes.PublicProtectedMember)));
+                mv.IsArrayType || (IsComplexType(mv) && ((IEvaluationProviderSite)this).HasMembers(new CorDebugValue(mv), EvaluatedMemberAttributes.Instance | EvaluatedMemberAttributes.Static | EvaluatedMemberAttributes.PublicAndProtected)));
         }
 
         private MDbgValue[] GetPropertyValues(MDbgValue value, BindingFlags bindingFlags, Func<MethodInfo, bool> predicate = null)

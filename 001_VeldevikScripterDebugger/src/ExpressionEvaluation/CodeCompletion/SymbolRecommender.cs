@@ -75,8 +75,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.CodeCompletion
 
 				return expressionKeywordSymbolsCSharp;
 			}
-			else if (scriptLanguage == ScriptLanguage.Basic
-				|| scriptLanguage == ScriptLanguage.VisualBasic)
+			else if (scriptLanguage == ScriptLanguage.VisualBasic)
 			{
 				if (expressionKeywordSymbolsVisualBasic == null)
 				{

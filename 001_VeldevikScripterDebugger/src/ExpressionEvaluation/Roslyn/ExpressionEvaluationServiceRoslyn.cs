@@ -10,8 +10,8 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
     internal abstract class ExpressionEvaluationServiceRoslyn : ExpressionEvaluationService
     {
         public ExpressionEvaluationServiceRoslyn(MDbgProcess process,
-            Func<MDbgFrame> getCurrentManagedFrameFunc, Action<string> logFunc)
-            : base(process, getCurrentManagedFrameFunc, logFunc)
+            Func<MDbgFrame> getCurrentManagedFrameFunc, Action<string> logFunc, IScopeResolutionService scopeResolutionService)
+            : base(process, getCurrentManagedFrameFunc, logFunc, scopeResolutionService)
         {
         }
 
@@ -1155,7 +1155,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
 
         private bool EvaluateIsImpl(MDbgValue left, Type type)
         {
-            var resultType = GetCorValueType(left.CorValue);
+            var resultType = ExpressionEvaluatorUtilities.GetCorValueType(Process, left.CorValue);
             return type.FullName == resultType.FullName;
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.VisualBasic;
@@ -79,6 +80,54 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             }
 
             return string.Empty;
+        }
+
+        public static string GetEnclosingTypeName(SyntaxNode node, string rootNamespace)
+        {
+            while (node != null)
+            {
+                var kind = node.Kind();
+                if (kind == SyntaxKind.SubBlock ||
+                    kind == SyntaxKind.FunctionBlock ||
+                    kind == SyntaxKind.ConstructorBlock)
+                {
+                    var namespaceName = GetAllEnclosingNamespaces(node, rootNamespace).Last();
+                    var className = ClassNodeName(node);
+                    return string.IsNullOrEmpty(namespaceName) ? className : namespaceName + "." + className;
+                }
+
+                node = node.Parent;
+            }
+
+            return null;
+        }
+
+        public static IEnumerable<string> GetAllEnclosingNamespaces(SyntaxNode node, string rootNamespace)
+        {
+            var names = new List<string>();
+            for (; node != null; node = node.Parent)
+            {
+                if (node is NamespaceBlockSyntax namespaceBlock)
+                {
+                    names.Insert(0, GetIdentifierName(namespaceBlock.NamespaceStatement.Name));
+                }
+            }
+
+            if (!string.IsNullOrEmpty(rootNamespace))
+            {
+                names.Insert(0, rootNamespace);
+            }
+
+            var split = string.Join(".", names).Split('.');
+            return Enumerable.Range(1, split.Length).Select(i => string.Join(".", split.Take(i))).ToArray();
+        }
+
+        public static IEnumerable<string> GetAllImportsStatementNamespaces(SyntaxNode root)
+        {
+            return root.DescendantNodes().OfType<SimpleImportsClauseSyntax>()
+                .Where(x => x.Alias == null)
+                .Select(x => GetIdentifierName(x.Name))
+                .ToArray();
         }
 
         public static string GetIdentifierName(NameSyntax node)

@@ -31,5 +31,11 @@ namespace Veldevik.Scripter
         /// True if script is loaded and running under debugger.
         /// </summary>
         bool IsScriptRunning();
+
+        /// <summary>
+        /// Asks to be called back when the script is ready to be debugged.
+        /// </summary>
+        /// <param name="onStartDebug">Method to call when the script is ready.</param>
+        void ReadyToDebug(StartDebugDelegate onStartDebug);
     }
 }

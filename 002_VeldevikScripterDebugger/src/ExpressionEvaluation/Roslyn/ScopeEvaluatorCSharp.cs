@@ -143,7 +143,8 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
                 return null;
             }
 
-            var fullQualifiedName = string.Join(".", GetAllEnclosingNamespaces(node).Concat(new[] { className }));
+            var namespaceName = GetAllEnclosingNamespaces(node).Last();
+            var fullQualifiedName = string.IsNullOrEmpty(namespaceName) ? className : namespaceName + "." + className;
             return fullQualifiedName;
         }
 

@@ -10,12 +10,12 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
     internal static class InjectedAgentServerProxyVisualBasic
     {
         // NOTE: This function is called by debugger client
-        public static string EvaluateMembers(object parentValue, EvaluatedMemberAttributes allowedAttributes)
+        public static string EvaluateMembers(object parentValue, EvaluatedMemberAttributes allowedAttributes, string culture)
         {
             try
             {
                 return InjectedAgentDto.Serialize(
-                    InjectedAgentVisualBasic.EvaluateMembers(parentValue, allowedAttributes));
+                    InjectedAgentVisualBasic.EvaluateMembers(parentValue, allowedAttributes, culture));
             }
             catch (Exception e)
             {
@@ -24,12 +24,12 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
         }
 
         // NOTE: This function is called by debugger client
-        public static string EvaluateArrayElements(object parentValue)
+        public static string EvaluateArrayElements(object parentValue, string culture)
         {
             try
             {
                 return InjectedAgentDto.Serialize(
-                    InjectedAgentVisualBasic.EvaluateArrayElements(parentValue));
+                    InjectedAgentVisualBasic.EvaluateArrayElements(parentValue, culture));
             }
             catch (Exception e)
             {

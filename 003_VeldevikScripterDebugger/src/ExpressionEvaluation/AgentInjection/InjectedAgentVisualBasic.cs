@@ -9,11 +9,11 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
     internal static class InjectedAgentVisualBasic
     {
         public static InjectedAgentDto.ResultData EvaluateMembers(object parentValue,
-            EvaluatedMemberAttributes allowedAttributes)
-            => InjectedAgent.EvaluateMembers(parentValue, allowedAttributes);
+            EvaluatedMemberAttributes allowedAttributes, string culture)
+            => InjectedAgent.EvaluateMembers(parentValue, allowedAttributes, culture);
 
-        public static InjectedAgentDto.ResultData EvaluateArrayElements(object parentValue)
-            => InjectedAgent.EvaluateArrayElements(parentValue, "({0})");
+        public static InjectedAgentDto.ResultData EvaluateArrayElements(object parentValue, string culture)
+            => InjectedAgent.EvaluateArrayElements(parentValue, "({0})", culture);
 
         public static object TryEvaluateTypeMember(Type type, string memberName)
             => InjectedAgent.TryEvaluateTypeMember(type, memberName);

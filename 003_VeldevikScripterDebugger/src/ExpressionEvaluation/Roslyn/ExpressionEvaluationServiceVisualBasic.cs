@@ -26,7 +26,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
 		{
 		}
 
-		protected virtual bool CaseSensivite => false;
+		protected override bool CaseSensitive => false;
 
 		protected override string NullStringValue => "Nothing";
 

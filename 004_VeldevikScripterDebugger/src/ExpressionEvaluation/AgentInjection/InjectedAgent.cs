@@ -7,7 +7,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
-using Debugger;
 
 namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
 {
@@ -437,10 +436,10 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
                         name,
                         indicesInArray,
                         "null",
-                        isComplex: false,
-                        typeName: null,
+                        hasChildren: false,
+                        typeFullName: null,
                         memberKind: EvaluatedMemberKind.Unknown,
-                        memberVisibility: EvaluatedMemberVisibility.Unknown,
+                        visibility: EvaluatedMemberVisibility.Unknown,
                         isStatic: false);
                 }
 

@@ -1,4 +1,3 @@
-using Debugger;
 using System;
 using System.IO;
 using System.Linq;
@@ -234,7 +233,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
                 }
 
                 ExpressionEvaluatorUtilities.MakeEvalFunctionCall(
-                    process, corEval, arrayListAddFunction.CorFunction, (new[] { arrayList.CorValue, processed.CorValue }));
+                    process, corEval, arrayListAddFunction.CorFunction, (new[] { arrayList.CorValue, processed.CorValue }), default);
             }
 
             return arrayList;
