@@ -1,32 +1,56 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using Veldevik.Scripter;
-using Veldevik.Scripter.Debugger;
+using System.Threading;
 using Veldevik.Scripter.Debugger.ExpressionEvaluation.CodeCompletion;
 
 namespace Veldevik.Scripter.Debugger.Example
 {
     /// <summary>
-    /// Plays the part of the IDE: writes two small scripts, compiles them, asks for code completion and
-    /// scope information, and prints what the debugger answers.
+    /// Plays the part of the IDE on small scripts: compiles them, asks for code completion and scope
+    /// information, debugs them, and prints what the debugger answers.
     /// </summary>
     internal static class Program
     {
         private const string CSharpScript = @"using System;
+using System.Collections.Generic;
+using System.Threading;
 using static System.Math;
 namespace Demo
 {
+    class Person
+    {
+        public string Name = ""Ada"";
+        public int Age { get; set; } = 36;
+    }
+
     class Program
     {
+        static int Square(int x)
+        { //@enterSquare
+            int result = x * x; //@square
+            return result;
+        }
+
         static void Main(string[] args)
         {
             int a = 2;
-            int b = 3;
-            string name = ""world"";
-            Console.WriteLine(""script: "" + Max(a, b) + "" "" + name); //@print
+            int b = Square(a); //@b
+            int c = a + b; //@c
+            string name = ""world""; //@name
+            var person = new Person();
+            var numbers = new[] { 1, 2, 3 };
+            var list = new List<int> { 4, 5 };
+            var worker = new Thread(() =>
+            {
+                Console.WriteLine(""script: worker "" + Square(3)); //@worker
+            });
+            worker.Start();
+            worker.Join(); //@join
+            Console.WriteLine(""script: "" + Max(a, b) + "" "" + name + "" "" + c); //@print
         }
     }
 }
@@ -43,6 +67,21 @@ Namespace Demo
 End Namespace
 ";
 
+        private const string LoopScript = @"using System.Threading;
+class Program
+{
+    static void Main()
+    {
+        int counter = 0;
+        while (true)
+        {
+            counter++; //@loop
+            Thread.Sleep(5);
+        }
+    }
+}
+";
+
         private static string folder;
 
         private static void Main()
@@ -50,85 +89,182 @@ End Namespace
             folder = Path.Combine(Path.GetTempPath(), "VeldevikDebuggerExample");
             Directory.CreateDirectory(folder);
 
-            var csharp = CreateScript("Demo.cs", CSharpScript, ScriptLanguage.CSharp);
-            var visualBasic = CreateScript("DemoVb.vb", VisualBasicScript, ScriptLanguage.VisualBasic);
+            var csharp = new ExampleSession(folder, "Demo.cs", CSharpScript, ScriptLanguage.CSharp);
+            var visualBasic = new ExampleSession(folder, "DemoVb.vb", VisualBasicScript, ScriptLanguage.VisualBasic);
             Compiling(csharp, visualBasic);
             CodeCompletion(csharp, visualBasic);
             ScopeInformation(csharp, visualBasic);
+            Debugging(csharp);
+            BreakStopAndAttach();
+            Housekeeping(csharp);
         }
 
-        private static ScriptDebugger CreateScript(string fileName, string code, ScriptLanguage language)
-        {
-            var file = Path.Combine(folder, fileName);
-            File.WriteAllText(file, code);
-            var scriptRun = new ScriptRun(new ScriptSource { Files = new[] { file }, RootNamespace = "Samples" }, language);
-            return new ScriptDebugger { ScriptRun = scriptRun, GeneratedModulesPath = Path.Combine(folder, "modules") };
-        }
-
-        private static int LineOf(ScriptDebugger debugger, string marker)
-        {
-            var lines = File.ReadAllLines(debugger.ScriptRun.ScriptSource.Files[0]);
-            return Array.FindIndex(lines, x => x.Contains("@" + marker)) + 1;
-        }
-
-        private static void Compiling(params ScriptDebugger[] debuggers)
+        private static void Compiling(params ExampleSession[] sessions)
         {
             Console.WriteLine("== Compiling");
-            foreach (var debugger in debuggers)
+            foreach (var session in sessions)
             {
-                var host = debugger.ScriptRun.ScriptHost;
+                var host = session.Debugger.ScriptRun.ScriptHost;
                 host.GenerateModulesOnDisk = true;
-                host.ModulesDirectoryPath = debugger.GeneratedModulesPath;
-                Console.WriteLine("{0}: compiled {1}, module {2}, PDB {3}", Path.GetFileName(debugger.ScriptRun.ScriptSource.Files[0]),
-                    debugger.ScriptRun.Compile(), host.ExecutableModulePath, File.Exists(Path.ChangeExtension(host.ExecutableModulePath, ".pdb")));
+                host.ModulesDirectoryPath = session.Debugger.GeneratedModulesPath;
+                ExampleSession.Print("{0}: compiled {1}, module {2}, PDB {3}", Path.GetFileName(session.File), session.Debugger.ScriptRun.Compile(),
+                    host.ExecutableModulePath, File.Exists(Path.ChangeExtension(host.ExecutableModulePath, ".pdb")));
             }
 
-            var broken = CreateScript("Broken.cs", "class Program { static void Main() { int x = \"text\"; } }", ScriptLanguage.CSharp);
-            broken.StartDebugging();
-            Console.WriteLine("Broken.cs: CompileFailed {0}, state {1}", broken.ScriptRun.ScriptHost.CompileFailed, broken.State);
+            var broken = new ExampleSession(folder, "Broken.cs", "class Program { static void Main() { int x = \"text\"; } }", ScriptLanguage.CSharp);
+            broken.Debugger.StartDebugging();
+            ExampleSession.Print("Broken.cs: CompileFailed {0}, state {1}", broken.Debugger.ScriptRun.ScriptHost.CompileFailed, broken.Debugger.State);
         }
 
-        private static void CodeCompletion(ScriptDebugger csharp, ScriptDebugger visualBasic)
+        private static void CodeCompletion(ExampleSession csharp, ExampleSession visualBasic)
         {
             Console.WriteLine("== Code completion in the watch window");
-            foreach (var debugger in new[] { csharp, visualBasic })
+            foreach (var session in new[] { csharp, visualBasic })
             {
-                var position = new ExecutionPosition { File = debugger.ScriptRun.ScriptSource.Files[0], Line = LineOf(debugger, "print") };
-                var service = debugger.ExpressionEvaluator.GetCodeCompletionService(position, null);
-                var typed = debugger == csharp ? "na" : "tot";
+                var language = session.Debugger.ScriptRun.ScriptLanguage;
+                var position = new ExecutionPosition { File = session.File, Line = session.Line("print") };
+                var service = session.Debugger.ExpressionEvaluator.GetCodeCompletionService(position, null);
+                var typed = session == csharp ? "na" : "tot";
                 var symbols = service.GetRecommendedSymbols(typed, typed.Length, false)
                     .Where(x => x.Name.StartsWith(typed, StringComparison.OrdinalIgnoreCase) || x.Kind == SymbolKind.Keyword)
-                    .Select(x => x.Name + " (" + x.Kind + ")").Take(6);
-                Console.WriteLine("{0} '{1}': {2}", debugger.ScriptRun.ScriptLanguage, typed, string.Join(", ", symbols));
+                    .Select(x => x.Name + " (" + x.Kind + ")").Take(5);
+                ExampleSession.Print("{0} '{1}': {2}, ...", language, typed, string.Join(", ", symbols));
 
                 const string call = "Math.Max(2, ";
                 var info = service.GetParameterInfo(call, call.Length);
-                var index = info.Symbols.ToList().FindIndex(x => x.Parameters.Count == 2 && x.Parameters[0].Type == (debugger == csharp ? "int" : "Integer"));
-                Console.WriteLine("{0} '{1}': {2} overloads, {3}", debugger.ScriptRun.ScriptLanguage, call, info.Symbols.Count, debugger == csharp
+                var index = info.Symbols.ToList().FindIndex(x => x.Parameters.Count == 2 && x.Parameters[0].Type == (session == csharp ? "int" : "Integer"));
+                ExampleSession.Print("{0} '{1}': {2} overloads, {3}", language, call, info.Symbols.Count, session == csharp
                     ? ParameterInfoRetrieverCSharp.GetFormattedParameterInfoSymbolString(info, index)
                     : ParameterInfoRetrieverVisualBasic.GetFormattedParameterInfoSymbolString(info, index));
             }
         }
 
-        private static void ScopeInformation(params ScriptDebugger[] debuggers)
+        private static void ScopeInformation(params ExampleSession[] sessions)
         {
             Console.WriteLine("== Scope information");
-            foreach (var debugger in debuggers)
+            foreach (var session in sessions)
             {
-                var file = debugger.ScriptRun.ScriptSource.Files[0];
-                var service = debugger.ScopeResolutionService;
-                var position = new Point(0, LineOf(debugger, "print") - 1);
+                var service = session.Debugger.ScopeResolutionService;
+                var position = new Point(0, session.Line("print") - 1);
                 var parameters = new List<string>();
-                Console.WriteLine("{0}: method {1}({2}), type {3}, prefixes [{4}], using static [{5}], relative path {6}",
-                    Path.GetFileName(file),
-                    service.GetMethodName(file, position, parameters),
+                ExampleSession.Print("{0}: method {1}({2}), type {3}, prefixes [{4}], using static [{5}], relative path {6}",
+                    Path.GetFileName(session.File),
+                    service.GetMethodName(session.File, position, parameters),
                     string.Join(", ", parameters),
-                    service.GetEnclosingTypeName(file, position),
-                    string.Join(", ", service.GetDirectlyAvailableTypePrefixes(file, position)),
-                    string.Join(", ", service.GetUsingStaticTypeNames(file)),
-                    service.GetRelativeFilePath(file));
+                    service.GetEnclosingTypeName(session.File, position),
+                    string.Join(", ", service.GetDirectlyAvailableTypePrefixes(session.File, position)),
+                    string.Join(", ", service.GetUsingStaticTypeNames(session.File)),
+                    service.GetRelativeFilePath(session.File));
                 service.Reset();
             }
+        }
+
+        private static void Debugging(ExampleSession session)
+        {
+            Console.WriteLine("== Debugging Demo.cs: breakpoints, stepping, call stack, set next statement, run to cursor, threads");
+            var debugger = session.Debugger;
+            debugger.Breakpoints.AddBreakpoint(session.File, session.Line("b"));
+            debugger.Breakpoints.AddBreakpoint(session.File, session.Line("print"));
+            debugger.Breakpoints.AddBreakpoint(session.File, session.Line("worker"));
+            debugger.Breakpoints.Breakpoints[2].Enabled = false;
+            Console.WriteLine("StartDebugging, breakpoints at lines {0}, disabled {1}", string.Join(", ", debugger.Breakpoints.Breakpoints.Select(x => x.LineNumber)), session.Line("worker"));
+            debugger.StartDebugging();
+            session.WaitForStop();
+
+            Console.WriteLine("StepInto, StepOver");
+            debugger.StepInto();
+            session.WaitForStop();
+            debugger.StepOver();
+            session.WaitForStop();
+            var frames = debugger.GetStackFramesAsync().Result.Frames;
+            Console.WriteLine("call stack: {0}", string.Join(" | ", frames.Select(x => x.Name + (x.IsTop ? " (top)" : string.Empty))));
+            debugger.SwitchToStackFrame(frames[1]);
+            Console.WriteLine("StepOut");
+            debugger.StepOut();
+            session.WaitForStop();
+
+            var failed = debugger.TrySetNextStatementAsync(session.Line("square")).Result;
+            Console.WriteLine("set next statement to line {0} (in Square): {1}", session.Line("square"), failed.ErrorMessage);
+            Console.WriteLine("set next statement to line {0}, skipping c = a + b: {1}", session.Line("name"),
+                debugger.TrySetNextStatementAsync(session.Line("name")).Result.IsSuccess);
+            session.WaitForStop();
+
+            Console.WriteLine("enable the breakpoint at line {0}, Continue", session.Line("worker"));
+            debugger.Breakpoints.Breakpoints[2].Enabled = true;
+            debugger.Continue();
+            session.WaitForStop();
+            var threads = debugger.GetThreadsAsync().Result.Threads;
+            Console.WriteLine("threads: {0}", string.Join(" | ", threads.Select(x => x.ThreadId + " at line " + x.Line + (x.IsActive ? " (active)" : string.Empty))));
+            debugger.ActivateThread(threads.First(x => !x.IsActive).ThreadId);
+            Console.WriteLine("position of the activated thread: line {0}", debugger.GetExecutionPositionAsync().Result.Line);
+
+            Console.WriteLine("remove the breakpoint at line {0}, run to cursor at that line", session.Line("print"));
+            debugger.Breakpoints.RemoveBreakpoint(debugger.Breakpoints.Breakpoints[1]);
+            debugger.SetRunToPositionBreakpoint(new RunToPositionBreakpoint { FilePath = session.File, LineNumber = session.Line("print") });
+            debugger.Continue();
+            session.WaitForStop();
+            Console.WriteLine("Continue");
+            debugger.Continue();
+            session.WaitForEnd();
+        }
+
+        private static void BreakStopAndAttach()
+        {
+            Console.WriteLine("== Break and stop a script that loops; attach");
+            var session = new ExampleSession(folder, "Loop.cs", LoopScript, ScriptLanguage.CSharp);
+            session.Debugger.StartDebugging(new StartDebuggingOptions { BreakOnStart = true });
+            session.WaitForStop();
+            session.Debugger.Continue();
+            Thread.Sleep(300);
+            Console.WriteLine("Break");
+            session.Debugger.Break();
+            session.WaitForStop();
+            session.Debugger.Continue();
+            Thread.Sleep(100);
+            Console.WriteLine("StopDebuggingAsync while running");
+            session.Debugger.StopDebuggingAsync().Wait();
+            session.WaitForEnd();
+
+            using (var process = Process.Start(new ProcessStartInfo("sleep", "1") { UseShellExecute = false }))
+            {
+                var watcher = new ExampleSession(folder, "Loop.cs", LoopScript, ScriptLanguage.CSharp);
+                Console.WriteLine("AttachToProcessAsync({0}), a process that ends after a second", process.Id);
+                watcher.Debugger.AttachToProcessAsync(process.Id).Wait();
+                watcher.WaitForEnd();
+            }
+
+            try
+            {
+                new ScriptDebugger().AttachToProcessAsync(int.MaxValue).Wait();
+            }
+            catch (AggregateException ex)
+            {
+                Console.WriteLine("AttachToProcessAsync({0}): {1}", int.MaxValue, ex.GetBaseException().Message);
+            }
+        }
+
+        private static void Housekeeping(ExampleSession session)
+        {
+            Console.WriteLine("== Housekeeping");
+            Console.WriteLine("events raised through EventsSyncAction: {0}", session.EventCount);
+            Console.WriteLine("default GeneratedModulesPath: {0}", new ScriptDebugger().GeneratedModulesPath);
+            var debugger = session.Debugger;
+            foreach (var disable in new[] { false, true })
+            {
+                Console.WriteLine("MyCodeModules [Other.dll], DisableJustMyCode {0}: the breakpoint at line {1} is {2}",
+                    disable, session.Line("b"), disable ? "hit" : "skipped, the script is not my code");
+                debugger.StartDebugging(new StartDebuggingOptions { MyCodeModules = new[] { "Other.dll" }, DisableJustMyCode = disable });
+                if (disable)
+                {
+                    session.WaitForStop();
+                    debugger.StopDebuggingAsync().Wait();
+                }
+
+                session.WaitForEnd();
+            }
+
+            debugger.ClearTemporaryGeneratedModules();
+            Console.WriteLine("ClearTemporaryGeneratedModules: {0} files left in {1}", Directory.GetFiles(debugger.GeneratedModulesPath).Length, debugger.GeneratedModulesPath);
         }
     }
 }
