@@ -95,6 +95,7 @@ class Program
             CodeCompletion(csharp, visualBasic);
             ScopeInformation(csharp, visualBasic);
             Debugging(csharp);
+            Evaluation();
             BreakStopAndAttach();
             Housekeeping(csharp);
         }
@@ -208,6 +209,76 @@ class Program
             session.WaitForEnd();
         }
 
+        private static void Evaluation()
+        {
+            Console.WriteLine("== Variables and expression evaluation in Watch.cs, paused at the line that prints");
+            var session = new ExampleSession(folder, "Watch.cs", CSharpScript, ScriptLanguage.CSharp);
+            var debugger = session.Debugger;
+            var evaluator = debugger.ExpressionEvaluator;
+            debugger.Breakpoints.AddBreakpoint(session.File, session.Line("print"));
+            debugger.StartDebugging();
+            session.WaitForStop();
+            Console.WriteLine("variables in scope: {0}", string.Join(", ", debugger.GetVariablesInScopeAsync().Result.VariableNames));
+            foreach (var expression in new[] { "a", "a + b", "person.Name", "name.ToUpper()", "Math.Max(a, b)", "PI", "numbers[1]", "list[1]", "a +* " })
+            {
+                Console.WriteLine("{0} = {1}", expression, Show(evaluator.EvaluateExpressionAsync(expression).Result));
+            }
+
+            foreach (var expression in new[] { "person", "numbers", "list" })
+            {
+                Console.WriteLine("children of {0}: {1}", expression,
+                    string.Join(", ", evaluator.EvaluateChildrenAsync(expression).Result.Select(x => x.Name + " = " + Show(x))));
+            }
+
+            Console.WriteLine("set c = 100: {0}; set name = \"debugger\": {1}", Show(evaluator.SetExpressionValueAsync("c", "100").Result),
+                Show(evaluator.SetExpressionValueAsync("name", "\"debugger\"").Result));
+            var legacy = debugger.EvaluateExpressionsAsync(new[] { new ExpressionEvaluation.ExpressionEvaluationRequest("person") { ExpandValues = true } }).Result.Single();
+            Console.WriteLine("legacy evaluation of person: {0} {1}, children {2}", legacy.Result.Type, legacy.Result.Value,
+                string.Join(", ", legacy.Children.Select(x => x.Expression + " = " + x.Value)));
+            Console.WriteLine("Continue: the script prints the values set");
+            debugger.Continue();
+            session.WaitForEnd();
+
+            Console.WriteLine("== Evaluation in DemoVb.vb, paused at the line that prints");
+            var visualBasic = new ExampleSession(folder, "WatchVb.vb", VisualBasicScript, ScriptLanguage.VisualBasic);
+            visualBasic.Debugger.Breakpoints.AddBreakpoint(visualBasic.File, visualBasic.Line("print"));
+            visualBasic.Debugger.StartDebugging();
+            visualBasic.WaitForStop();
+            foreach (var expression in new[] { "total * 2", "Math.Max(total, 50)", "total.ToString().Length" })
+            {
+                Console.WriteLine("{0} = {1}", expression, Show(visualBasic.Debugger.ExpressionEvaluator.EvaluateExpressionAsync(expression).Result));
+            }
+
+            visualBasic.Debugger.Continue();
+            visualBasic.WaitForEnd();
+
+            Console.WriteLine("== An unhandled exception");
+            var throwing = new ExampleSession(folder, "Throw.cs",
+                "class Program { static void Main() { var text = \"broken\"; throw new System.InvalidOperationException(text); } }", ScriptLanguage.CSharp);
+            throwing.Debugger.StartDebugging();
+            throwing.WaitForStop();
+            Console.WriteLine("$exception = {0}", Show(throwing.Debugger.ExpressionEvaluator.EvaluateCurrentExceptionAsync().Result).Split('\n')[0]);
+            var exception = throwing.Debugger.EvaluateCurrentExceptionAsync().Result;
+            Console.WriteLine("legacy $exception: {0}, Message = {1}", exception.Result.Type, exception.Children.Single(x => x.Expression == "Message").Value);
+            throwing.Debugger.StopDebuggingAsync().Wait();
+            throwing.WaitForEnd();
+        }
+
+        private static string Show(ExpressionEvaluation.EvaluationResult result)
+        {
+            switch (result)
+            {
+                case ExpressionEvaluation.ValueEvaluationResult value:
+                    var member = value.Metadata.Kind == ExpressionEvaluation.EvaluatedMemberKind.Field || value.Metadata.Kind == ExpressionEvaluation.EvaluatedMemberKind.Property;
+                    return string.Format("{0} ({1}{2})", value.ValueString, value.Metadata.TypeFullName,
+                        member ? ", " + value.Metadata.Visibility + " " + value.Metadata.Kind : string.Empty);
+                case ExpressionEvaluation.GroupEvaluationResult group:
+                    return "[" + group.Name + "]";
+                default:
+                    return "error: " + ((ExpressionEvaluation.ErrorEvaluationResult)result).ErrorMessage;
+            }
+        }
+
         private static void BreakStopAndAttach()
         {
             Console.WriteLine("== Break and stop a script that loops; attach");
@@ -221,6 +292,7 @@ class Program
             session.WaitForStop();
             session.Debugger.Continue();
             Thread.Sleep(100);
+            Console.WriteLine("evaluate counter while running: {0}", Show(session.Debugger.ExpressionEvaluator.EvaluateExpressionAsync("counter").Result));
             Console.WriteLine("StopDebuggingAsync while running");
             session.Debugger.StopDebuggingAsync().Wait();
             session.WaitForEnd();

@@ -54,11 +54,14 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
             return null;
         }
 
+        public override Result<DebuggerValue> EvaluateValue(string expression)
+        {
+            return Site.EvaluateExpression(PrepareItemsExpression(expression));
+        }
+
         public override IEnumerable<EvaluationResult> EvaluateChildren(string expression)
         {
-            Site.EnsureAssemblyLoadedToProcess(new AssemblyName("System.Core, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089"));
-            string target = EvaluationFormatSpecifiersService.RemoveAllSpecifiers(expression);
-            var cmd = String.Format("new System.Linq.SystemCore_EnumerableDebugView({0}).Items", target);
+            var cmd = PrepareItemsExpression(expression);
             IEnumerable<EvaluationResult> errorResult;
             var result = GetParentValue(cmd, out errorResult);
             if (result == null)
@@ -66,6 +69,14 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
                 return errorResult;
             }
             return Site.EvaluateMembersOrArrayElements(cmd, result, EvaluatedMemberAttributes.Instance | EvaluatedMemberAttributes.PublicAndProtected, null, null);
+        }
+
+        // The expression of the items of the Results View.
+        private string PrepareItemsExpression(string expression)
+        {
+            Site.EnsureAssemblyLoadedToProcess(new AssemblyName("System.Core, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089"));
+            string target = EvaluationFormatSpecifiersService.RemoveAllSpecifiers(expression);
+            return String.Format("new System.Linq.SystemCore_EnumerableDebugView({0}).Items", target);
         }
 
         private static string AddFormatSpecifierToExpression(string expression)

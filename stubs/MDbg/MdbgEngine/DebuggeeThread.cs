@@ -36,6 +36,14 @@ namespace Microsoft.Samples.Debugging.MdbgEngine
         /// </summary>
         public Exception Exception { get; set; }
 
+        /// <summary>
+        /// Gets or sets the evaluation set up on the thread; it is run when the process next goes.
+        /// </summary>
+        public CorEval QueuedEvaluation { get; set; }
+
+        /// <summary>
+        /// Gets or sets the evaluation the thread is to run now.
+        /// </summary>
         public CorEval PendingEvaluation { get; set; }
 
         public CorEval RunningEvaluation { get; private set; }

@@ -182,9 +182,16 @@ namespace Microsoft.Samples.Debugging.MdbgEngine
         {
             lock (sync)
             {
-                if (!exited && threads.Any(x => x.PendingEvaluation != null))
+                var queued = threads.Where(x => x.QueuedEvaluation != null).ToList();
+                if (!exited && queued.Count > 0)
                 {
                     // The evaluation runs on its stopped thread; the process stays stopped.
+                    foreach (var thread in queued)
+                    {
+                        thread.PendingEvaluation = thread.QueuedEvaluation;
+                        thread.QueuedEvaluation = null;
+                    }
+
                     StopReason = null;
                     stopEvent.Reset();
                     Monitor.PulseAll(sync);
@@ -277,7 +284,7 @@ namespace Microsoft.Samples.Debugging.MdbgEngine
         {
             lock (sync)
             {
-                thread.PendingEvaluation = evaluation;
+                thread.QueuedEvaluation = evaluation;
             }
         }
 
@@ -285,10 +292,11 @@ namespace Microsoft.Samples.Debugging.MdbgEngine
         {
             lock (sync)
             {
-                if (thread.PendingEvaluation == evaluation)
+                if (thread.PendingEvaluation == evaluation || thread.QueuedEvaluation == evaluation)
                 {
                     // The thread is not stopped in a hook, so the evaluation never ran.
                     thread.PendingEvaluation = null;
+                    thread.QueuedEvaluation = null;
                     evaluation.SetException(new ThreadStateException("The thread is not stopped where it can evaluate."));
                     StopReason = new EvalExceptionStopReason(evaluation);
                     stopEvent.Set();

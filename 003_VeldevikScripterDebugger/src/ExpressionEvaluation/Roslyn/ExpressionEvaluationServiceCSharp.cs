@@ -69,7 +69,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
                 return EvaluateNode(node);
             }
 
-            return base.EvaluateExpression(expression, out errorMessage);
+            return base.EvaluateExpression(expression, out _);
         }
 
         protected override string MakeArrayElementAccessExpression(string arrayExpression, int[] indices)

@@ -78,7 +78,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
 			if (expression != "$exception" && ParseExpression(expression, out node, out errorMessage))
 				return EvaluateNode(node);
 
-			return base.EvaluateExpression(expression, out errorMessage);
+			return base.EvaluateExpression(expression, out _);
 		}
 
 		protected override string MakeArrayElementAccessExpression(string arrayExpression, int[] indices)

@@ -1,0 +1,267 @@
+using System;
+using System.Linq;
+using Veldevik.Scripter.Debugger.ExpressionEvaluation;
+using Xunit;
+
+namespace Veldevik.Scripter.Debugger.Tests
+{
+    public class EvaluationTests
+    {
+        private const string Script = @"using System;
+using System.Collections.Generic;
+using static System.Math;
+namespace Demo
+{
+    class Person
+    {
+        public string Name = ""Ada"";
+        private int secret = 7;
+        public static int Count = 1;
+        public int Age { get; set; } = 36;
+    }
+
+    class Program
+    {
+        static int total = 10;
+        int factor = 3;
+
+        static void Main()
+        {
+            new Program().Run(4);
+            Captured();
+        }
+
+        void Run(int count)
+        {
+            int a = 2;
+            string name = ""world"";
+            var person = new Person();
+            var numbers = new[] { 1, 2, 3 };
+            var list = new List<int> { 4, 5 };
+            Console.WriteLine(name + a); //@stop
+            total = a + count + person.Name.Length;
+            Console.WriteLine(total); //@after
+        }
+
+        static void Captured()
+        {
+            int x = 6;
+            Func<int> twice = () => x * 2;
+            Console.WriteLine(twice()); //@captured
+            throw new InvalidOperationException(""broken "" + x); //@throw
+        }
+    }
+}
+";
+
+        private const string VisualBasicScript = @"Imports System
+Class Person
+    Public Name As String = ""Ada""
+End Class
+
+Class Program
+    Shared Sub Main()
+        Dim a As Integer = 2
+        Dim name As String = ""world""
+        Dim person As New Person()
+        Dim numbers As Integer() = {1, 2, 3}
+        Console.WriteLine(name & a) '@stop
+    End Sub
+End Class
+";
+
+        [Fact]
+        public void VariablesInScopeAreTheArgumentsAndLocals()
+        {
+            using (var session = Paused(Script, "stop"))
+            {
+                var variables = session.Debugger.GetVariablesInScopeAsync().Result.VariableNames;
+
+                Assert.Equal(new[] { "count", "a", "name", "person", "numbers", "list" }, variables);
+            }
+        }
+
+        [Fact]
+        public void EvaluatesCSharpExpressions()
+        {
+            using (var session = Paused(Script, "stop"))
+            {
+                Assert.Equal("2", session.Evaluate("a"));
+                Assert.Equal("6", session.Evaluate("a + count"));
+                Assert.Equal("\"Ada\"", session.Evaluate("person.Name"));
+                Assert.Equal("\"WORLD\"", session.Evaluate("name.ToUpper()"));
+                Assert.Equal("4", session.Evaluate("Math.Max(a, count)"));
+                Assert.Equal(Math.PI.ToString(), session.Evaluate("PI"));
+                Assert.Equal("2", session.Evaluate("numbers[1]"));
+                Assert.Equal("5", session.Evaluate("list[1]"));
+                Assert.Equal("3", session.Evaluate("factor"));
+                Assert.Equal("10", session.Evaluate("total"));
+            }
+        }
+
+        [Fact]
+        public void EvaluatesVisualBasicExpressions()
+        {
+            using (var session = Paused(VisualBasicScript, "stop", ScriptLanguage.VisualBasic))
+            {
+                Assert.Equal("4", session.Evaluate("a * 2"));
+                Assert.Equal("\"WORLD\"", session.Evaluate("name.ToUpper()"));
+                Assert.Equal("2", session.Evaluate("numbers(1)"));
+                Assert.Equal("\"Ada\"", session.Evaluate("person.name"));
+                Assert.Contains(session.Evaluator.EvaluateChildrenAsync("person").Result, x => x.Expression == "person.Name");
+                Assert.Equal("numbers(2)", session.Evaluator.EvaluateChildrenAsync("numbers").Result.Last().Expression);
+            }
+        }
+
+        [Fact]
+        public void MemberLookupIsCaseSensitiveInCSharp()
+        {
+            using (var session = Paused(Script, "stop"))
+            {
+                Assert.StartsWith("error:", session.Evaluate("person.name"));
+            }
+        }
+
+        [Fact]
+        public void InvalidExpressionGivesTheParserMessage()
+        {
+            using (var session = Paused(Script, "stop"))
+            {
+                var result = Assert.IsType<ErrorEvaluationResult>(session.Evaluator.EvaluateExpressionAsync("a +* ").Result);
+
+                Assert.Contains("error CS1733: Expected expression", result.ErrorMessage);
+            }
+        }
+
+        [Fact]
+        public void EvaluatingWhileRunningGivesAnError()
+        {
+            using (var session = new ScriptSession("class P { static void Main() { while (true) { System.Threading.Thread.Sleep(5); } } }"))
+            {
+                session.Debugger.StartDebugging();
+                ScriptSession.WaitFor(() => session.Debugger.State == DebuggerState.Started);
+
+                Assert.Equal("error: Cannot evaluate expression when debuggee is running.", session.Evaluate("1"));
+                Assert.Equal(ErrorMessages.UnableToEvaluteExpressionWhileRunning,
+                    session.Debugger.EvaluateExpressionAsync(new ExpressionEvaluationRequest("1")).Result.Result.ErrorMessage);
+            }
+        }
+
+        [Fact]
+        public void ChildrenOfAnObjectAreItsMembersAndGroups()
+        {
+            using (var session = Paused(Script, "stop"))
+            {
+                var children = session.Evaluator.EvaluateChildrenAsync("person").Result.ToList();
+                var hidden = session.Evaluator.EvaluateChildrenAsync("person, hidden").Result.ToList();
+                var statics = session.Evaluator.EvaluateChildrenAsync("person, static").Result.ToList();
+
+                var name = Assert.IsType<ValueEvaluationResult>(children.Single(x => x.Name == "Name"));
+                var age = Assert.IsType<ValueEvaluationResult>(children.Single(x => x.Name == "Age"));
+                Assert.Equal("\"Ada\"", name.ValueString);
+                Assert.Equal("person.Name", name.Expression);
+                Assert.Equal(EvaluatedMemberKind.Field, name.Metadata.Kind);
+                Assert.Equal(EvaluatedMemberVisibility.Public, name.Metadata.Visibility);
+                Assert.Equal(EvaluatedMemberKind.Property, age.Metadata.Kind);
+                Assert.Equal("36", age.ValueString);
+                Assert.Equal(new[] { "NonPublicMembers", "StaticMembers" }, children.OfType<GroupEvaluationResult>().Select(x => x.GroupKind));
+                Assert.Equal(EvaluatedMemberVisibility.Private, ((ValueEvaluationResult)hidden.Single(x => x.Name == "secret")).Metadata.Visibility);
+                Assert.True(((ValueEvaluationResult)statics.Single(x => x.Name == "Count")).Metadata.IsStatic);
+            }
+        }
+
+        [Fact]
+        public void ChildrenOfAnArrayAndAListAreTheirItems()
+        {
+            using (var session = Paused(Script, "stop"))
+            {
+                var elements = session.Evaluator.EvaluateChildrenAsync("numbers").Result.Cast<ValueEvaluationResult>().ToList();
+                var list = session.Evaluator.EvaluateChildrenAsync("list").Result.ToList();
+                var raw = session.Evaluator.EvaluateChildrenAsync("list, raw").Result.ToList();
+
+                Assert.Equal(new[] { "[0]", "[1]", "[2]" }, elements.Select(x => x.Name));
+                Assert.Equal(new[] { "1", "2", "3" }, elements.Select(x => x.ValueString));
+                Assert.Equal("numbers[2]", elements[2].Expression);
+                Assert.Equal(new[] { "4", "5" }, list.OfType<ValueEvaluationResult>().Select(x => x.ValueString));
+                Assert.Equal("RawView", Assert.IsType<GroupEvaluationResult>(list.Last()).GroupKind);
+                Assert.Contains(raw, x => x.Name == "Count");
+                Assert.DoesNotContain(raw, x => x is GroupEvaluationResult group && group.GroupKind == "RawView");
+            }
+        }
+
+        [Fact]
+        public void SetValuesAreUsedWhenTheScriptRunsOn()
+        {
+            using (var session = Paused(Script, "stop"))
+            {
+                session.Debugger.Breakpoints.AddBreakpoint(session.File, session.Line("after"));
+
+                var local = session.Evaluator.SetExpressionValueAsync("a", "10").Result;
+                var field = session.Evaluator.SetExpressionValueAsync("person.Name", "\"Grace\"").Result;
+                session.Debugger.Continue();
+                session.NextStop();
+
+                Assert.Equal("10", Assert.IsType<ValueEvaluationResult>(local).ValueString);
+                Assert.Equal("\"Grace\"", Assert.IsType<ValueEvaluationResult>(field).ValueString);
+                Assert.Equal("19", session.Evaluate("total"));
+            }
+        }
+
+        [Fact]
+        public void CapturedVariablesOfALambdaAreEvaluated()
+        {
+            using (var session = Paused(Script, "captured"))
+            {
+                Assert.Equal("6", session.Evaluate("x"));
+            }
+        }
+
+        [Fact]
+        public void UnhandledExceptionStopsAndIsEvaluated()
+        {
+            using (var session = new ScriptSession(Script))
+            {
+                var stop = session.Start();
+                var exception = Assert.IsType<ValueEvaluationResult>(session.Evaluator.EvaluateCurrentExceptionAsync().Result);
+                var legacy = session.Debugger.EvaluateCurrentExceptionAsync().Result;
+
+                Assert.Equal(ExecutionStopReason.ExceptionUnhandled, stop.StopReason);
+                Assert.Equal(session.Line("throw"), stop.Position.Line);
+                Assert.Equal("System.InvalidOperationException", stop.Exception.ExceptionType);
+                Assert.Equal("broken 6", stop.Exception.Message);
+                Assert.Equal("System.InvalidOperationException", exception.Metadata.TypeFullName);
+                Assert.Contains("broken 6", exception.ValueString);
+                Assert.Contains(legacy.Children, x => x.Expression == "Message" && x.Value == "\"broken 6\"");
+            }
+        }
+
+        [Fact]
+        public void LegacyEvaluationExpandsValues()
+        {
+            using (var session = Paused(Script, "stop"))
+            {
+                var single = session.Debugger.EvaluateExpressionAsync(new ExpressionEvaluationRequest("a + count")).Result;
+                var results = session.Debugger.EvaluateExpressionsAsync(new[]
+                {
+                    new ExpressionEvaluationRequest("person") { ExpandValues = true },
+                    new ExpressionEvaluationRequest("a +* ")
+                }).Result.ToList();
+
+                Assert.Equal("6", single.Result.Value);
+                Assert.Equal("System.Int32", single.Result.Type);
+                Assert.True(results[0].Result.CanExpand);
+                Assert.Contains(results[0].Children, x => x.Expression == "secret" && x.Value == "7");
+                Assert.Contains(results[0].Children, x => x.Expression == "Count" && x.Value == "1");
+                Assert.NotNull(results[1].Result.ErrorMessage);
+            }
+        }
+
+        private static ScriptSession Paused(string script, string marker, ScriptLanguage language = ScriptLanguage.CSharp)
+        {
+            var session = new ScriptSession(script, language);
+            session.Debugger.Breakpoints.AddBreakpoint(session.File, session.Line(marker));
+            session.Start();
+            return session;
+        }
+    }
+}
