@@ -82,12 +82,32 @@ class Program
 }
 ";
 
+        private const string ScriptProcessArgument = "--script-process";
+
+        private const string FinishingScript = @"using System.Threading;
+class Program
+{
+    static void Main()
+    {
+        for (int i = 0; i < 20; i++)
+        {
+            Thread.Sleep(50);
+        }
+    }
+}
+";
+
         private static string folder;
 
-        private static void Main()
+        private static void Main(string[] args)
         {
             folder = Path.Combine(Path.GetTempPath(), "VeldevikDebuggerExample");
             Directory.CreateDirectory(folder);
+            if (args.Length == 3 && args[0] == ScriptProcessArgument)
+            {
+                RunScriptProcess(args[1], args[2]);
+                return;
+            }
 
             var csharp = new ExampleSession(folder, "Demo.cs", CSharpScript, ScriptLanguage.CSharp);
             var visualBasic = new ExampleSession(folder, "DemoVb.vb", VisualBasicScript, ScriptLanguage.VisualBasic);
@@ -98,6 +118,7 @@ class Program
             Evaluation();
             BreakStopAndAttach();
             Housekeeping(csharp);
+            RemoteControl();
         }
 
         private static void Compiling(params ExampleSession[] sessions)
@@ -337,6 +358,70 @@ class Program
 
             debugger.ClearTemporaryGeneratedModules();
             Console.WriteLine("ClearTemporaryGeneratedModules: {0} files left in {1}", Directory.GetFiles(debugger.GeneratedModulesPath).Length, debugger.GeneratedModulesPath);
+        }
+
+        private static void RemoteControl()
+        {
+            Console.WriteLine("== Remote control of a script process: a second copy of this program runs the script");
+            foreach (var script in new[] { FinishingScript, "class Program { static void Main() { int x = \"text\"; } }" })
+            {
+                var file = Path.Combine(folder, script == FinishingScript ? "Remote.cs" : "RemoteBroken.cs");
+                File.WriteAllText(file, script);
+                var pipe = "VeldevikExample" + Guid.NewGuid().ToString("N");
+                using (var scriptProcess = StartScriptProcess(pipe, file))
+                {
+                    var control = DebuggerCommunication.StartClient(pipe, null, pipe + "Callbacks");
+                    var compiled = new ManualResetEventSlim();
+                    control.CompileScript(result =>
+                    {
+                        Console.WriteLine("{0} compiled: {1} {2}", Path.GetFileName(file), result.Success, string.Join(" ", result.Errors));
+                        compiled.Set();
+                    });
+                    compiled.Wait();
+                    if (script == FinishingScript)
+                    {
+                        var ready = new ManualResetEventSlim();
+                        control.ReadyToDebug(ready.Set);
+                        Console.WriteLine("ready to debug: {0}", ready.Wait(TimeSpan.FromSeconds(30)));
+                        for (var run = 0; run < 2; run++)
+                        {
+                            var finished = new ManualResetEventSlim();
+                            control.StartScript(finished.Set);
+                            Console.WriteLine("StartScript: running {0}", control.IsScriptRunning());
+                            if (run == 1)
+                            {
+                                Console.WriteLine("StopScript");
+                                control.StopScript();
+                            }
+
+                            Console.WriteLine("finished: {0}, running {1}", finished.Wait(TimeSpan.FromSeconds(30)), control.IsScriptRunning());
+                        }
+                    }
+
+                    scriptProcess.StandardInput.Close();
+                    scriptProcess.WaitForExit();
+                }
+            }
+        }
+
+        private static Process StartScriptProcess(string pipe, string file)
+        {
+            var self = typeof(Program).Assembly.Location;
+            return Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1} {2} \"{3}\"", self, ScriptProcessArgument, pipe, file))
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true
+            });
+        }
+
+        // The script process: serves the remote control of the script until its standard input closes.
+        private static void RunScriptProcess(string pipe, string file)
+        {
+            var scriptRun = new ScriptRun(new ScriptSource { Files = new[] { file } }, ScriptLanguage.CSharp);
+            scriptRun.ScriptHost.GenerateModulesOnDisk = true;
+            scriptRun.ScriptHost.ModulesDirectoryPath = Path.Combine(Path.GetDirectoryName(file), "modules");
+            DebuggerCommunication.StartServer(scriptRun, pipe);
+            Console.In.ReadToEnd();
         }
     }
 }

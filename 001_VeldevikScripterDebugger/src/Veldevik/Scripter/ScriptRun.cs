@@ -1,13 +1,21 @@
+using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Microsoft.CodeAnalysis;
 using Veldevik.Scripter.Roslyn;
 
 namespace Veldevik.Scripter
 {
     /// <summary>
-    /// A script compiled by Roslyn from its source files.
+    /// A script compiled by Roslyn from its source files; it is also the remote control of the
+    /// process that runs it (see DebuggerCommunication.StartServer).
     /// </summary>
-    public class ScriptRun : IScriptRun
+    public class ScriptRun : IScriptRun, IScriptRemoteControl
     {
+        private Thread scriptThread;
+
         public ScriptRun(ScriptSource scriptSource, ScriptLanguage scriptLanguage)
         {
             ScriptSource = scriptSource;
@@ -35,5 +43,69 @@ namespace Veldevik.Scripter
 
         /// <inheritdoc/>
         public string LoadScript(string fileName) => File.ReadAllText(fileName);
+
+        /// <inheritdoc/>
+        public void CompileScript(ScriptCompiledDelegate onScriptCompiled)
+        {
+            var success = Compile();
+            onScriptCompiled(new ScriptCompilationResult
+            {
+                Success = success,
+                Errors = ScriptHost.Compilation.GetDiagnostics()
+                    .Where(x => x.Severity == DiagnosticSeverity.Error).Select(x => x.ToString()).ToArray()
+            });
+        }
+
+        /// <summary>
+        /// Runs the entry point of the compiled module on a thread of its own.
+        /// </summary>
+        public void StartScript(ScriptFinishedDelegate onScriptFinished)
+        {
+            var entryPoint = Assembly.Load(File.ReadAllBytes(ScriptHost.ExecutableModulePath)).EntryPoint;
+            scriptThread = new Thread(() =>
+            {
+                try
+                {
+                    entryPoint.Invoke(null, entryPoint.GetParameters().Length == 0 ? null : new object[] { new string[0] });
+                }
+                catch (Exception ex)
+                {
+                    // Stopped, or failed: the host reports the script's failure.
+                    if (ex is ThreadAbortException || ex.InnerException is ThreadAbortException)
+                    {
+                        Thread.ResetAbort();
+                    }
+                    else
+                    {
+                        Console.Error.WriteLine(ex.InnerException ?? ex);
+                    }
+                }
+                finally
+                {
+                    onScriptFinished();
+                }
+            }) { IsBackground = true };
+            scriptThread.Start();
+        }
+
+        /// <inheritdoc/>
+        public void StopScript()
+        {
+            scriptThread?.Abort();
+        }
+
+        /// <inheritdoc/>
+        public bool IsScriptRunning() => scriptThread?.IsAlive == true;
+
+        /// <summary>
+        /// Calls back when the script is compiled, and so can be debugged.
+        /// </summary>
+        public void ReadyToDebug(StartDebugDelegate onStartDebug)
+        {
+            if (Compiled || Compile())
+            {
+                onStartDebug();
+            }
+        }
     }
 }
