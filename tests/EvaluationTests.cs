@@ -256,6 +256,22 @@ End Class
             }
         }
 
+        [Fact]
+        public void LegacyEvaluationUsesTheProcessOfANewSession()
+        {
+            using (var session = Paused(Script, "stop"))
+            {
+                session.Debugger.EvaluateExpressionAsync(new ExpressionEvaluationRequest("a")).Wait();
+                session.Debugger.StopDebuggingAsync().Wait(ScriptSession.Timeout);
+                session.WaitForEnd();
+                session.Ended.Reset();
+
+                session.Start();
+
+                Assert.Equal("\"WORLD\"", session.Debugger.EvaluateExpressionAsync(new ExpressionEvaluationRequest("name.ToUpper()")).Result.Result.Value);
+            }
+        }
+
         private static ScriptSession Paused(string script, string marker, ScriptLanguage language = ScriptLanguage.CSharp)
         {
             var session = new ScriptSession(script, language);
