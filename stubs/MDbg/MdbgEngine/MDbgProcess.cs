@@ -444,10 +444,12 @@ namespace Microsoft.Samples.Debugging.MdbgEngine
             return stopEvent;
         }
 
-        // Called with the lock held: the thread becomes the active thread of the stopped process.
+        // Called with the lock held: the thread becomes the active thread of the stopped process. The stop
+        // event is set before the debug event is posted, whose handler may already tell the process to go.
         private void Stop(DebuggeeThread thread)
         {
             stopped = true;
+            stopEvent.Set();
             asyncStopRequested = false;
             step = null;
             activeThread = thread;
@@ -521,7 +523,6 @@ namespace Microsoft.Samples.Debugging.MdbgEngine
             CustomPostCallbackEventArgs debugEvent;
             lock (sync)
             {
-                stopEvent.Set();
                 WaitWhileStopped(thread);
                 var breakpoint = thread.PendingBreakpoint;
                 thread.PendingBreakpoint = null;

@@ -15,6 +15,7 @@ namespace Veldevik.Scripter
     public class ScriptRun : IScriptRun, IScriptRemoteControl
     {
         private Thread scriptThread;
+        private volatile bool running;
 
         public ScriptRun(ScriptSource scriptSource, ScriptLanguage scriptLanguage)
         {
@@ -62,6 +63,7 @@ namespace Veldevik.Scripter
         public void StartScript(ScriptFinishedDelegate onScriptFinished)
         {
             var entryPoint = Assembly.Load(File.ReadAllBytes(ScriptHost.ExecutableModulePath)).EntryPoint;
+            running = true;
             scriptThread = new Thread(() =>
             {
                 try
@@ -82,6 +84,7 @@ namespace Veldevik.Scripter
                 }
                 finally
                 {
+                    running = false;
                     onScriptFinished();
                 }
             }) { IsBackground = true };
@@ -95,7 +98,7 @@ namespace Veldevik.Scripter
         }
 
         /// <inheritdoc/>
-        public bool IsScriptRunning() => scriptThread?.IsAlive == true;
+        public bool IsScriptRunning() => running;
 
         /// <summary>
         /// Calls back when the script is compiled, and so can be debugged.
