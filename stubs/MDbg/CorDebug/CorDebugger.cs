@@ -1,14 +1,12 @@
 // Stand-in for Microsoft's MDbg engine (Microsoft.Samples.Debugging.*), which cannot be had here.
-// The debugger object of a runtime version.
+// The debugger object that processes are created with; the stand-in debugs in this process, whatever
+// the runtime version asked for.
 namespace Microsoft.Samples.Debugging.CorDebug
 {
     public class CorDebugger
     {
-        internal CorDebugger(string runtimeVersion)
+        internal CorDebugger()
         {
-            RuntimeVersion = runtimeVersion;
         }
-
-        internal string RuntimeVersion { get; }
     }
 }

@@ -23,7 +23,7 @@ namespace Microsoft.Samples.Debugging.MdbgEngine
             Func<string> getDotNetExePath,
             Action<CorDebugger> onDebuggerCreated)
         {
-            onDebuggerCreated(new CorDebugger(runtimeVersion));
+            onDebuggerCreated(new CorDebugger());
         }
     }
 

@@ -30,7 +30,7 @@ namespace Microsoft.Samples.Debugging.MdbgEngine
         {
         }
 
-        public MDbgProcess CreateLocalProcess(CorDebugger debugger) => new MDbgProcess(debugger);
+        public MDbgProcess CreateLocalProcess(CorDebugger debugger) => new MDbgProcess();
     }
 
     public enum DebugModeFlag

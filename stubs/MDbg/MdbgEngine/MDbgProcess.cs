@@ -36,7 +36,7 @@ namespace Microsoft.Samples.Debugging.MdbgEngine
         private StepRequest step;
         private DebuggeeThread activeThread;
 
-        internal MDbgProcess(CorDebugger debugger)
+        internal MDbgProcess()
         {
             Breakpoints = new MDbgBreakpointCollection(this);
             Threads = new MDbgThreadCollection(this);
