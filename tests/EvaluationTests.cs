@@ -208,6 +208,75 @@ End Class
         }
 
         [Fact]
+        public void SetValuesAreConvertedToTheDeclaredTypeOrRefused()
+        {
+            const string script = @"class Item { }
+class Program
+{
+    static Item item = new Item();
+    static void Main()
+    {
+        decimal total = 1.5m;
+        System.Console.WriteLine(total); //@set
+        System.Console.WriteLine(total + "" "" + item); //@after
+    }
+}
+";
+            using (var session = Paused(script, "set"))
+            {
+                session.Debugger.Breakpoints.AddBreakpoint(session.File, session.Line("after"));
+
+                var converted = session.Evaluator.SetExpressionValueAsync("total", "3").Result;
+                var text = session.Evaluator.SetExpressionValueAsync("total", "\"text\"").Result;
+                var field = session.Evaluator.SetExpressionValueAsync("item", "\"text\"").Result;
+                session.Debugger.Continue();
+                var stop = session.NextStop();
+
+                Assert.Equal("3", Assert.IsType<ValueEvaluationResult>(converted).ValueString);
+                Assert.StartsWith("Error while setting value: ", Assert.IsType<ErrorEvaluationResult>(text).ErrorMessage);
+                Assert.StartsWith("Error while setting value: ", Assert.IsType<ErrorEvaluationResult>(field).ErrorMessage);
+                Assert.Equal(ExecutionStopReason.BreakpointHit, stop.StopReason);
+                Assert.Equal("System.Decimal", session.Debugger.EvaluateExpressionAsync(new ExpressionEvaluationRequest("total")).Result.Result.Type);
+                Assert.Equal("3", session.Evaluate("total"));
+                Assert.Equal("{Item}", session.Evaluate("item"));
+            }
+        }
+
+        [Fact]
+        public void ValueSetInACallersFrameIsUsedWhenItGoesOn()
+        {
+            const string script = @"class Program
+{
+    static int seen;
+    static void Main()
+    {
+        int x = 1;
+        Inner();
+        seen = x;
+        seen++; //@end
+    }
+
+    static void Inner()
+    {
+        seen = 0; //@inner
+    }
+}
+";
+            using (var session = Paused(script, "inner"))
+            {
+                session.Debugger.Breakpoints.AddBreakpoint(session.File, session.Line("end"));
+                session.Debugger.SwitchToStackFrame(session.Debugger.GetStackFramesAsync().Result.Frames[1]);
+
+                var result = session.Evaluator.SetExpressionValueAsync("x", "42").Result;
+                session.Debugger.Continue();
+                session.NextStop();
+
+                Assert.Equal("42", Assert.IsType<ValueEvaluationResult>(result).ValueString);
+                Assert.Equal("42", session.Evaluate("seen"));
+            }
+        }
+
+        [Fact]
         public void CapturedVariablesOfALambdaAreEvaluated()
         {
             using (var session = Paused(Script, "captured"))

@@ -68,21 +68,29 @@ namespace Microsoft.Samples.Debugging.CorDebug
         }
 
         /// <summary>
-        /// Converts a value to a primitive or enumeration type, as storing it into a slot of that type does.
+        /// Converts a value to the type of a slot it is stored in: a number to another numeric or enumeration type.
         /// </summary>
+        /// <exception cref="InvalidCastException">The value does not convert to the type.</exception>
         internal static object ConvertTo(object value, Type type)
         {
-            if (value == null || type.IsInstanceOfType(value) || !(value is IConvertible))
+            var target = Nullable.GetUnderlyingType(type) ?? type;
+            if (type.ContainsGenericParameters || (value == null ? !type.IsValueType || target != type : type.IsInstanceOfType(value)))
             {
                 return value;
             }
 
-            if (type.IsEnum)
+            if (!CanConvert(value, target))
             {
-                return Enum.ToObject(type, value);
+                throw new InvalidCastException(string.Format(
+                    "Cannot convert {0} to {1}.", value?.GetType().FullName ?? "null", type.FullName));
             }
 
-            return type.IsPrimitive ? Convert.ChangeType(value, type) : value;
+            return target.IsEnum ? Enum.ToObject(target, value) : Convert.ChangeType(value, target);
+        }
+
+        internal static bool CanConvert(object value, Type type)
+        {
+            return value is IConvertible && !(value is string) && (type.IsPrimitive || type.IsEnum || type == typeof(decimal));
         }
 
         public CorValue GetStaticFieldValue(int fieldToken, CorFrame frame)

@@ -38,7 +38,7 @@ namespace Microsoft.Samples.Debugging.CorDebug
                     score = arguments[i] == null ? (type.IsValueType ? -1 : score)
                         : arguments[i].GetType() == type ? score + 2
                         : type.IsInstanceOfType(arguments[i]) ? score + 1
-                        : CanConvert(arguments[i], type) ? score : -1;
+                        : CorType.CanConvert(arguments[i], type) ? score : -1;
                 }
 
                 if (score > bestScore)
@@ -57,11 +57,6 @@ namespace Microsoft.Samples.Debugging.CorDebug
             }
 
             return best;
-        }
-
-        private static bool CanConvert(object value, Type type)
-        {
-            return value is IConvertible && (type.IsPrimitive || type.IsEnum);
         }
 
         private static MethodBase Close(MethodBase method, object instance, Type[] typeArguments)

@@ -95,6 +95,11 @@ namespace Microsoft.Samples.Debugging.MdbgEngine
             {
                 if (stack.Count >= depth)
                 {
+                    if (stack[depth - 1].Method == method)
+                    {
+                        stack[depth - 1].PendingValues?.Invoke(locals, arguments);
+                    }
+
                     stack.RemoveRange(depth - 1, stack.Count - depth + 1);
                 }
 
@@ -116,6 +121,10 @@ namespace Microsoft.Samples.Debugging.MdbgEngine
             }
         }
 
+        public void SetLocal(ShadowFrame frame, int index, object value) => Set(frame, (locals, arguments) => locals[index] = value);
+
+        public void SetArgument(ShadowFrame frame, int index, object value) => Set(frame, (locals, arguments) => arguments[index] = value);
+
         /// <summary>
         /// Moves the stopped frame to another sequence point of its method.
         /// </summary>
@@ -134,6 +143,22 @@ namespace Microsoft.Samples.Debugging.MdbgEngine
             var result = jumpIndex;
             jumpIndex = -1;
             return result;
+        }
+
+        /// <summary>
+        /// Stores a value into a frame; a frame the thread is not stopped in, whose hook has returned, gets it
+        /// again when its method next reaches a sequence point.
+        /// </summary>
+        private void Set(ShadowFrame frame, Action<object[], object[]> store)
+        {
+            lock (stack)
+            {
+                store(frame.Locals, frame.Arguments);
+                if (!IsStoppedIn(frame))
+                {
+                    frame.PendingValues += store;
+                }
+            }
         }
 
         public void QueueEvaluation(CorEval evaluation)

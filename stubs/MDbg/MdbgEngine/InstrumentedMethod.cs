@@ -91,5 +91,10 @@ namespace Microsoft.Samples.Debugging.MdbgEngine
         public int Offset;
         public object[] Locals;
         public object[] Arguments;
+
+        /// <summary>
+        /// Stores the values set while the thread was stopped in another frame into the method's next locals and arguments.
+        /// </summary>
+        public Action<object[], object[]> PendingValues;
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for Microsoft's MDbg engine (Microsoft.Samples.Debugging.*), which cannot be had here.
 // A function of the debuggee; for an instrumented function of the script, its frames' locals and
-// arguments, named by the portable PDB, are read from and stored back to the shadow stack.
+// arguments, named by the portable PDB, are read from and stored back to the shadow stack (a caller's
+// frame gets a set value at its method's next sequence point).
 using System.Linq;
 using System.Reflection;
 using Microsoft.Samples.Debugging.CorDebug;
@@ -47,7 +48,7 @@ namespace Microsoft.Samples.Debugging.MdbgEngine
             return shadow.Method.Locals
                 .Where(x => x.ScopeStart <= shadow.Offset && shadow.Offset < x.ScopeEnd)
                 .Select(x => new MDbgValue(process, x.Name, CorValue.Create(
-                    shadow.Locals[x.Index], types[x.Index].LocalType, value => shadow.Locals[x.Index] = value)))
+                    shadow.Locals[x.Index], types[x.Index].LocalType, value => frame.CorFrame.Thread.SetLocal(shadow, x.Index, value))))
                 .ToArray();
         }
 
@@ -60,7 +61,7 @@ namespace Microsoft.Samples.Debugging.MdbgEngine
             var method = shadow.Method.Method;
             var thisSlot = method.IsStatic ? 0 : 1;
             var result = method.GetParameters().Select(x => new MDbgValue(process, x.Name, CorValue.Create(
-                shadow.Arguments[x.Position + thisSlot], x.ParameterType, value => shadow.Arguments[x.Position + thisSlot] = value)));
+                shadow.Arguments[x.Position + thisSlot], x.ParameterType, value => frame.CorFrame.Thread.SetArgument(shadow, x.Position + thisSlot, value))));
             return method.IsStatic
                 ? result.ToArray()
                 : new[] { new MDbgValue(process, "this", CorValue.Create(shadow.Arguments[0], method.DeclaringType)) }.Concat(result).ToArray();
