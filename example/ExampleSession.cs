@@ -36,6 +36,7 @@ namespace Veldevik.Scripter.Debugger.Example
                     e.Exception == null ? string.Empty : ", " + e.Exception.ExceptionType + ": " + e.Exception.Message);
                 stops.Add(e);
             };
+            Debugger.LogMessageReceived += (s, e) => Print("log message: {0}", e.Message);
             Debugger.DebuggingStopped += (s, e) =>
             {
                 Print("debugging stopped");

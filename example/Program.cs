@@ -51,6 +51,7 @@ namespace Demo
             worker.Start();
             worker.Join(); //@join
             Console.WriteLine(""script: "" + Max(a, b) + "" "" + name + "" "" + c); //@print
+            System.Diagnostics.Debugger.Log(0, ""demo"", ""script: done"");
         }
     }
 }

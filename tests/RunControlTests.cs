@@ -295,6 +295,28 @@ class Program
         }
 
         [Fact]
+        public void MessagesTheScriptLogsReachLogMessageReceivedInOrder()
+        {
+            using (var session = new ScriptSession(@"class P
+{
+    static void Main()
+    {
+        System.Diagnostics.Debugger.Log(0, ""cat"", ""first"");
+        System.Diagnostics.Debugger.Log(2, null, ""second"");
+    }
+}"))
+            {
+                var messages = new ConcurrentQueue<string>();
+                session.Debugger.LogMessageReceived += (s, e) => messages.Enqueue(e.Message);
+
+                session.Debugger.StartDebugging();
+
+                session.WaitForEnd();
+                Assert.Equal(new[] { "first", "second" }, messages);
+            }
+        }
+
+        [Fact]
         public void AttachWatchesAProcessUntilItExits()
         {
             using (var session = new ScriptSession(Script))

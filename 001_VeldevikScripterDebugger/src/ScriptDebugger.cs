@@ -1710,14 +1710,11 @@ namespace Veldevik.Scripter.Debugger
 
         private void OnLogMessage(CorLogMessageEventArgs e)
         {
-            ExecuteCommandInDebuggerThread(() =>
-            {
-                RaiseLogMessageReceived(
-                    new LogMessageReceivedEventArgs
-                    {
-                        Message = e.Message
-                    });
-            });
+            RaiseLogMessageReceived(
+                new LogMessageReceivedEventArgs
+                {
+                    Message = e.Message
+                });
         }
 
         private void OnModuleLoad(CorModuleEventArgs callbackArgs)

@@ -38,10 +38,15 @@ namespace Microsoft.Samples.Debugging.CorDebug
     }
 
     /// <summary>
-    /// A message the debuggee logged; the stand-in never raises it (it sees no Debugger.Log calls).
+    /// A message the debuggee logged with Debugger.Log.
     /// </summary>
     public class CorLogMessageEventArgs : EventArgs
     {
+        internal CorLogMessageEventArgs(string message)
+        {
+            Message = message;
+        }
+
         public string Message { get; }
     }
 }

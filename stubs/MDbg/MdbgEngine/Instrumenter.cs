@@ -1,7 +1,8 @@
 // Stand-in for Microsoft's MDbg engine (Microsoft.Samples.Debugging.*), which cannot be had here.
 // Reads the script's executable and portable PDB with Mono.Cecil and inserts, before each sequence point,
 // a call to SequencePointHook with the method's locals and arguments boxed in arrays; after the call the
-// values are stored back, and the hook's answer may move execution to another sequence point.
+// values are stored back, and the hook's answer may move execution to another sequence point. The script's
+// calls to Debugger.Log go to the hook too.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,6 +15,8 @@ namespace Microsoft.Samples.Debugging.MdbgEngine
 {
     internal static class Instrumenter
     {
+        private const string DebuggerLog = "System.Void System.Diagnostics.Debugger::Log(System.Int32,System.String,System.String)";
+
         public static byte[] Instrument(MDbgProcess process, string path, out List<InstrumentedMethod> methods)
         {
             methods = new List<InstrumentedMethod>();
@@ -27,11 +30,12 @@ namespace Microsoft.Samples.Debugging.MdbgEngine
             using (var module = ModuleDefinition.ReadModule(path, parameters))
             {
                 var hook = module.ImportReference(typeof(SequencePointHook).GetMethod(nameof(SequencePointHook.OnSequencePoint)));
+                var log = module.ImportReference(typeof(SequencePointHook).GetMethod(nameof(SequencePointHook.OnLog)));
                 var instrumented = new List<(MethodDefinition, InstrumentedMethod)>();
                 foreach (var method in module.GetTypes().SelectMany(x => x.Methods)
                     .Where(x => x.HasBody && x.DebugInformation.HasSequencePoints).ToList())
                 {
-                    var info = Instrument(process, method, hook);
+                    var info = Instrument(process, method, hook, log);
                     instrumented.Add((method, info));
                     methods.Add(info);
                 }
@@ -50,7 +54,7 @@ namespace Microsoft.Samples.Debugging.MdbgEngine
             }
         }
 
-        private static InstrumentedMethod Instrument(MDbgProcess process, MethodDefinition method, MethodReference hook)
+        private static InstrumentedMethod Instrument(MDbgProcess process, MethodDefinition method, MethodReference hook, MethodReference log)
         {
             var body = method.Body;
             var module = method.Module;
@@ -145,6 +149,14 @@ namespace Microsoft.Samples.Debugging.MdbgEngine
                 }
 
                 Retarget(body, original, target, block[0]);
+            }
+
+            foreach (var call in original.Where(x => x.OpCode == OpCodes.Call && (x.Operand as MethodReference)?.FullName == DebuggerLog))
+            {
+                // Debugger.Log(level, category, message) becomes OnLog(level, category, message, method id).
+                call.OpCode = OpCodes.Ldc_I4;
+                call.Operand = info.Id;
+                il.InsertAfter(call, il.Create(OpCodes.Call, log));
             }
 
             body.OptimizeMacros();

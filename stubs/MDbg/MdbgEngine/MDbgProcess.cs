@@ -3,9 +3,10 @@
 // executable (see Instrumenter), loads it from memory and, on the first Go, runs its entry point on a new
 // thread. The process stops in a sequence point hook: on an enabled breakpoint, at the end of a step, on
 // AsyncStop or on the entry breakpoint; then every thread that reaches a hook waits, and a stopped thread
-// runs the evaluations queued on it. It cannot do what needs a debugger outside the process: attaching
-// (Attach only watches the other process until it exits), hosting the script in another application,
-// native frames, first-chance exception events and log messages.
+// runs the evaluations queued on it. What the script logs with Debugger.Log is posted as OnLogMessage. It
+// cannot do what needs a debugger outside the process: attaching (Attach only watches the other process
+// until it exits), hosting the script in another application, native frames and first-chance exception
+// events.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -336,6 +337,28 @@ namespace Microsoft.Samples.Debugging.MdbgEngine
             ServeUntilResumed(thread);
             thread.IsInHook = false;
             return thread.TakeJumpIndex();
+        }
+
+        /// <summary>
+        /// Posts a message the script logged; the script goes on, once the process is not stopped.
+        /// </summary>
+        internal void OnLogMessage(string message)
+        {
+            var thread = GetThread(Thread.CurrentThread);
+            lock (sync)
+            {
+                if (thread.RunningEvaluation == null)
+                {
+                    WaitWhileStopped(thread);
+                }
+
+                if (exited)
+                {
+                    return;
+                }
+            }
+
+            Raise(new CustomPostCallbackEventArgs(ManagedCallbackType.OnLogMessage, new CorLogMessageEventArgs(message)));
         }
 
         internal void Exit()

@@ -1,5 +1,6 @@
 // Stand-in for Microsoft's MDbg engine (Microsoft.Samples.Debugging.*), which cannot be had here.
-// The instrumented script calls this before each of its sequence points; here the debuggee stops.
+// The instrumented script calls this before each of its sequence points, where the debuggee stops, and
+// instead of Debugger.Log.
 namespace Microsoft.Samples.Debugging.MdbgEngine
 {
     public static class SequencePointHook
@@ -12,6 +13,14 @@ namespace Microsoft.Samples.Debugging.MdbgEngine
         {
             var method = InstrumentedMethod.Get(methodId);
             return method.Process.OnSequencePoint(method, offset, locals, arguments);
+        }
+
+        /// <summary>
+        /// Called instead of System.Diagnostics.Debugger.Log, with the calling method's id.
+        /// </summary>
+        public static void OnLog(int level, string category, string message, int methodId)
+        {
+            InstrumentedMethod.Get(methodId).Process.OnLogMessage(message);
         }
     }
 }
