@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using Veldevik.Scripter.Debugger.ExpressionEvaluation;
 using Xunit;
 
@@ -18,12 +19,14 @@ namespace Demo
         private int secret = 7;
         public static int Count = 1;
         public int Age { get; set; } = 36;
+        public int Broken { get { throw new InvalidOperationException(""not set""); } }
     }
 
     class Program
     {
         static int total = 10;
         int factor = 3;
+        long ticks = 5;
 
         static void Main()
         {
@@ -96,6 +99,21 @@ End Class
                 Assert.Equal("5", session.Evaluate("list[1]"));
                 Assert.Equal("3", session.Evaluate("factor"));
                 Assert.Equal("10", session.Evaluate("total"));
+                Assert.Equal("True", session.Evaluate("PI > a"));
+                Assert.Equal("False", session.Evaluate("PI <= 3"));
+                Assert.Equal("True", session.Evaluate("a == 2.0"));
+                Assert.Equal("True", session.Evaluate("a != count"));
+                Assert.Equal("3", session.Evaluate("a * 1.5"));
+                Assert.Equal("0.5", session.Evaluate("1.0 / a"));
+                Assert.Equal("1.5", session.Evaluate("5.5 % a"));
+                Assert.Equal("10", session.Evaluate("ticks * 2"));
+                Assert.Equal("\"w0rld\"", session.Evaluate("name.Replace(\"o\", \"0\")"));
+                Assert.Equal("\"002\"", session.Evaluate("a.ToString(\"D3\")"));
+                Assert.Equal("2", session.Evaluate("new System.Text.StringBuilder(\"ab\").Length"));
+                Assert.Equal("16", session.Evaluate("new System.Text.StringBuilder(16).Capacity"));
+                Assert.Equal("\"world!\"", session.Evaluate("name + \"!\""));
+                session.Evaluate("name += \"?\"");
+                Assert.Equal("\"world?\"", session.Evaluate("name"));
             }
         }
 
@@ -108,6 +126,8 @@ End Class
                 Assert.Equal("\"WORLD\"", session.Evaluate("name.ToUpper()"));
                 Assert.Equal("2", session.Evaluate("numbers(1)"));
                 Assert.Equal("\"Ada\"", session.Evaluate("person.name"));
+                Assert.Equal("4", session.Evaluate("a ^ 2"));
+                Assert.Equal("{Person}", session.Evaluate("New Person"));
                 Assert.Contains(session.Evaluator.EvaluateChildrenAsync("person").Result, x => x.Expression == "person.Name");
                 Assert.Equal("numbers(2)", session.Evaluator.EvaluateChildrenAsync("numbers").Result.Last().Expression);
             }
@@ -167,6 +187,7 @@ End Class
                 Assert.Equal(new[] { "NonPublicMembers", "StaticMembers" }, children.OfType<GroupEvaluationResult>().Select(x => x.GroupKind));
                 Assert.Equal(EvaluatedMemberVisibility.Private, ((ValueEvaluationResult)hidden.Single(x => x.Name == "secret")).Metadata.Visibility);
                 Assert.True(((ValueEvaluationResult)statics.Single(x => x.Name == "Count")).Metadata.IsStatic);
+                Assert.Equal("InvalidOperationException not set", Assert.IsType<ErrorEvaluationResult>(children.Single(x => x.Name == "Broken")).ErrorMessage);
             }
         }
 
@@ -186,6 +207,7 @@ End Class
                 Assert.Equal("RawView", Assert.IsType<GroupEvaluationResult>(list.Last()).GroupKind);
                 Assert.Contains(raw, x => x.Name == "Count");
                 Assert.DoesNotContain(raw, x => x is GroupEvaluationResult group && group.GroupKind == "RawView");
+                Assert.Equal(new[] { "4", "5" }, session.Evaluator.EvaluateChildrenAsync("list.GetRange(0, 2)").Result.OfType<ValueEvaluationResult>().Select(x => x.ValueString));
             }
         }
 
@@ -197,12 +219,18 @@ End Class
                 session.Debugger.Breakpoints.AddBreakpoint(session.File, session.Line("after"));
 
                 var local = session.Evaluator.SetExpressionValueAsync("a", "10").Result;
-                var field = session.Evaluator.SetExpressionValueAsync("person.Name", "\"Grace\"").Result;
+                using (var cancelled = new CancellationTokenSource())
+                {
+                    session.Evaluator.EvaluateExpressionAsync("a", cancelled.Token).Wait();
+                    cancelled.Cancel();
+                }
+
+                var field = session.Evaluator.SetExpressionValueAsync("person.Name", "\"grace\".ToUpper()").Result;
                 session.Debugger.Continue();
                 session.NextStop();
 
                 Assert.Equal("10", Assert.IsType<ValueEvaluationResult>(local).ValueString);
-                Assert.Equal("\"Grace\"", Assert.IsType<ValueEvaluationResult>(field).ValueString);
+                Assert.Equal("\"GRACE\"", Assert.IsType<ValueEvaluationResult>(field).ValueString);
                 Assert.Equal("19", session.Evaluate("total"));
             }
         }

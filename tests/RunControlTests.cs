@@ -119,9 +119,11 @@ class Program
                 Assert.Equal(session.Line("a"), session.Start().Position.Line);
                 Assert.True(breakpoints.RemoveBreakpoint(breakpoints.Breakpoints[2]));
                 breakpoints.AddBreakpoint(session.File, session.Line("print"));
+                breakpoints.AddBreakpoint(string.Empty, 1);
                 session.Debugger.Continue();
 
                 Assert.Equal(session.Line("print"), session.NextStop().Position.Line);
+                Assert.IsType<ArgumentException>(Assert.Single(session.Errors));
             }
         }
 
@@ -321,6 +323,7 @@ class Program
         {
             using (var session = new ScriptSession(Script))
             using (var process = Process.Start(new ProcessStartInfo("sleep", "30") { UseShellExecute = false }))
+            using (var second = Process.Start(new ProcessStartInfo("sleep", "30") { UseShellExecute = false }))
             {
                 session.Debugger.AttachToProcessAsync(process.Id).Wait(ScriptSession.Timeout);
                 ScriptSession.WaitFor(() => session.Debugger.State == DebuggerState.Started);
@@ -329,6 +332,15 @@ class Program
 
                 session.WaitForEnd();
                 Assert.Equal(DebuggerState.NotStarted, session.Debugger.State);
+
+                session.Ended.Reset();
+                session.Debugger.AttachToProcessAsync(second.Id).Wait(ScriptSession.Timeout);
+                Assert.True(session.Debugger.IsStarted);
+                second.Kill();
+                session.WaitForEnd();
+
+                session.Debugger.Breakpoints.AddBreakpoint(session.File, session.Line("b"));
+                Assert.Equal(session.Line("b"), session.Start().Position.Line);
             }
         }
 
@@ -338,8 +350,11 @@ class Program
             using (var session = new ScriptSession(Script))
             {
                 var error = Assert.ThrowsAny<Exception>(() => session.Debugger.AttachToProcessAsync(int.MaxValue).Wait(ScriptSession.Timeout));
+                var again = Assert.ThrowsAny<Exception>(() => session.Debugger.AttachToProcessAsync(int.MaxValue).Wait(ScriptSession.Timeout));
 
                 Assert.IsType<ArgumentException>(error.GetBaseException());
+                Assert.IsType<ArgumentException>(again.GetBaseException());
+                Assert.Equal(DebuggerState.NotStarted, session.Debugger.State);
             }
         }
 

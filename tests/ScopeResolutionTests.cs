@@ -17,6 +17,21 @@ namespace Demo.Tools
         {
             return a; //@inside
         }
+
+        class Memory
+        {
+            static int Recall() { return 0; } //@nested
+        }
+    }
+
+    interface IShape
+    {
+        double Area() { return 0; } //@interface
+    }
+
+    record Size(int Width)
+    {
+        int Twice() { return Width * 2; } //@record
     }
 }
 ";
@@ -36,6 +51,11 @@ namespace Demo.Tools
                 Assert.Equal(new[] { "Demo", "Demo.Tools", "System" }, service.GetDirectlyAvailableTypePrefixes(session.File, position));
                 Assert.Equal(new[] { "System.Math" }, service.GetUsingStaticTypeNames(session.File));
                 Assert.Equal("Script.cs", service.GetRelativeFilePath(session.File));
+                Assert.Equal("Demo.Tools.Calculator+Memory", service.GetEnclosingTypeName(session.File, new Point(30, session.Line("nested") - 1)));
+                Assert.Equal("IShape.Area", service.GetMethodName(session.File, new Point(30, session.Line("interface") - 1), null));
+                Assert.Equal("Demo.Tools.Size", service.GetEnclosingTypeName(session.File, new Point(30, session.Line("record") - 1)));
+                Assert.Null(service.GetEnclosingTypeName(session.File, new Point(0, 100)));
+                Assert.Empty(service.GetDirectlyAvailableTypePrefixes(session.File, new Point(0, 100)));
             }
         }
 
@@ -49,6 +69,12 @@ Namespace Tools
             Return a '@inside
         End Function
     End Class
+
+    Module Helpers
+        Sub Show()
+            Console.WriteLine() '@module
+        End Sub
+    End Module
 End Namespace
 ";
             var source = new ScriptSource { RootNamespace = "Root", Imports = new[] { "System" } };
@@ -63,6 +89,8 @@ End Namespace
                 Assert.Equal("Root.Tools.Calculator", service.GetEnclosingTypeName(session.File, position));
                 Assert.Equal(new[] { "Root", "Root.Tools", "System", "System.Text" }, service.GetDirectlyAvailableTypePrefixes(session.File, position));
                 Assert.Empty(service.GetUsingStaticTypeNames(session.File));
+                Assert.Equal("Helpers.Show", service.GetMethodName(session.File, new Point(12, session.Line("module") - 1), null));
+                Assert.Equal("Root.Tools.Helpers", service.GetEnclosingTypeName(session.File, new Point(12, session.Line("module") - 1)));
             }
         }
 

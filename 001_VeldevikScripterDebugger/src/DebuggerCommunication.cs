@@ -138,7 +138,7 @@ namespace Veldevik.Scripter.Debugger
 
             public bool IsScriptRunning()
             {
-                return scriptRemoteControl.IsScriptRunning();
+                return server.IsScriptRunning();
             }
 
             public void OnScriptCompiled(string requestId, ScriptCompilationResult result)

@@ -64,7 +64,7 @@ namespace Veldevik.Scripter.Debugger
 
             if (debugger.State != DebuggerState.Stepping)
             {
-                return GetInvalidStateEvaluationResult(requests);
+                return GetInvalidStateEvaluationResult(requests).ToArray();
             }
 
             var results = new List<ExpressionEvaluationResult>();
@@ -98,10 +98,15 @@ namespace Veldevik.Scripter.Debugger
                                 result.Children = children.Select(item => MakeResultItem(item)).ToArray();
                             }
                         }
+                        catch (OperationCanceledException)
+                        {
+                            throw;
+                        }
                         catch (Exception ex)
                         {
                             result = new ExpressionEvaluationResult()
                             {
+                                Expression = request.Expression,
                                 Result = new ExpressionEvaluationResultItem()
                                 {
                                     Expression = request.Expression,

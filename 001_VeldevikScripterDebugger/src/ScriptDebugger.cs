@@ -706,6 +706,7 @@ namespace Veldevik.Scripter.Debugger
             }
 
             this.options = options;
+            processToAttachToId = null;
 
             // Always compile
             ScriptRun.ScriptMode = ScriptMode.Script;
@@ -1157,7 +1158,14 @@ namespace Veldevik.Scripter.Debugger
                 }
 
                 Log("Executing command: " + command.DiagnosticName);
-                command.Action();
+                try
+                {
+                    command.Action();
+                }
+                catch (Exception ex)
+                {
+                    RaiseDebuggerErrorOccured(new DebuggerErrorOccuredEventArgs { Exception = ex });
+                }
                 Log("Finished command: " + command.DiagnosticName);
 
                 if (command.ActionCompletedEvent != null)
@@ -1306,7 +1314,7 @@ namespace Veldevik.Scripter.Debugger
                 return string.Empty;
             }
 
-            return string.Join(" ", options.Arguments);
+            return string.Join(" ", options.Arguments.Select(x => x.Contains(" ") ? "\"" + x + "\"" : x));
         }
 
         private MDbgThread GetFirstThreadWithManagedFrames()
@@ -1665,7 +1673,7 @@ namespace Veldevik.Scripter.Debugger
                         if (exceptionType == "System.ExecutionEngineException"
                             && TryGetCurrentExecutionPosition() == null)
                         {
-                            StopDebuggingAsync().Wait();
+                            StopDebuggingAsync();
                             return;
                         }
 
@@ -1929,6 +1937,7 @@ namespace Veldevik.Scripter.Debugger
                 DispatchCommandsUntilTermination();
 
                 State = DebuggerState.NotStarted;
+                processAttached = false;
 
                 if (hostProcess != null)
                 {
@@ -1946,8 +1955,10 @@ namespace Veldevik.Scripter.Debugger
                         Exception = ex
                     });
 
+                State = DebuggerState.NotStarted;
                 if (processToAttachToId != null)
                 {
+                    processAttached = false;
                     attachToProcessException = ex;
                     attachToProcessEvent.Set();
                 }

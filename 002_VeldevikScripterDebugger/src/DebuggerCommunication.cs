@@ -122,7 +122,7 @@ namespace Veldevik.Scripter.Debugger
             bool IsScriptRunning();
         }
 
-        public class ScriptDebuggerRemoteControl : IScriptDebuggerRemoteControl, IScriptDebuggerRemoteControlClientCallback
+        public class ScriptDebuggerRemoteControl : IScriptRemoteControl, IScriptDebuggerRemoteControlClientCallback
         {
             IScriptDebuggerRemoteControlServer server;
             readonly Dictionary<string, ScriptCompiledDelegate> scriptCompiledDelegates = new Dictionary<string, ScriptCompiledDelegate>();

@@ -47,7 +47,7 @@ namespace Veldevik.Scripter.Debugger
         {
             if (this.debugger.State != DebuggerState.WaitingUserCommand)
             {
-                return this.GetInvalidStateEvaluationResult(requests);
+                return this.GetInvalidStateEvaluationResult(requests).ToArray();
             }
 
             var results = new List<ExpressionEvaluationResult>();
@@ -85,10 +85,15 @@ namespace Veldevik.Scripter.Debugger
                                 resultItem.Children = children.ToArray();
                             }
                         }
+                        catch (OperationCanceledException)
+                        {
+                            throw;
+                        }
                         catch (Exception ex)
                         {
                             resultItem = new ExpressionEvaluationResult
                             {
+                                Expression = request.Expression,
                                 Result = new ExpressionEvaluationResultItem
                                 {
                                     Expression = request.Expression,

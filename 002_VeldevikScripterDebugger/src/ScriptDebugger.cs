@@ -322,7 +322,7 @@ namespace Veldevik.Scripter.Debugger
                 if (expressionEvaluationService == null)
                 {
                     var language = ScriptRun?.ScriptLanguage ?? ScriptLanguage.CSharp;
-                    switch (ScriptRun.ScriptLanguage)
+                    switch (language)
                     {
                         case ScriptLanguage.CSharp:
                         case ScriptLanguage.CSharpScriptOnly:
@@ -727,6 +727,7 @@ namespace Veldevik.Scripter.Debugger
                 throw new InvalidOperationException("Debugging is already in progress.");
 
             this.options = options;
+            processToAttachToId = null;
 
             ScriptRun.ScriptMode = ScriptMode.Outproc;
             ReinitializeScriptIfNeeded();
@@ -1220,7 +1221,14 @@ namespace Veldevik.Scripter.Debugger
                 }
 
                 Log("Executing command: " + command.DiagnosticName);
-                command.Action();
+                try
+                {
+                    command.Action();
+                }
+                catch (Exception e)
+                {
+                    RaiseDebuggerErrorOccured(new DebuggerErrorOccuredEventArgs { Exception = e });
+                }
                 Log("Finished command: " + command.DiagnosticName);
 
                 if (command.ActionCompletedEvent != null)
@@ -1282,7 +1290,7 @@ namespace Veldevik.Scripter.Debugger
         {
             if (options.Arguments == null)
                 return string.Empty;
-            return string.Join(" ", options.Arguments);
+            return string.Join(" ", options.Arguments.Select(x => x.Contains(" ") ? "\"" + x + "\"" : x));
         }
 
         private MDbgThread GetFirstThreadWithManagedFrames()
@@ -1599,7 +1607,7 @@ namespace Veldevik.Scripter.Debugger
                         var type = exception.TypeName;
                         if (type == "System.ExecutionEngineException" && TryGetCurrentExecutionPosition() == null)
                         {
-                            StopDebuggingAsync().Wait();
+                            StopDebuggingAsync();
                             return;
                         }
                         stackOverflowExceptionUnhandled = type == "System.StackOverflowException";
@@ -1753,7 +1761,8 @@ namespace Veldevik.Scripter.Debugger
 
                 var parameters = GetExeParameters();
 
-                bool useLatestDotNetCore = ScriptRun.ScriptHost.ReferencesDotNetCoreRuntime(out Version minVersion);
+                Version minVersion = null;
+                bool useLatestDotNetCore = ScriptRun != null && ScriptRun.ScriptHost.ReferencesDotNetCoreRuntime(out minVersion);
 
                 var engine = new MDbgEngine(useLatestDotNetCore);
                 engine.Options.StopOnExceptionEnhanced = false;
@@ -1803,6 +1812,7 @@ namespace Veldevik.Scripter.Debugger
                 DispatchCommandsUntilTermination();
 
                 State = DebuggerState.None;
+                processAttached = false;
 
                 if (hostProcess != null)
                 {
@@ -1815,8 +1825,10 @@ namespace Veldevik.Scripter.Debugger
             catch (Exception e)
             {
                 RaiseDebuggerErrorOccured(new DebuggerErrorOccuredEventArgs { Exception = e });
+                State = DebuggerState.None;
                 if (processToAttachToId.HasValue)
                 {
+                    processAttached = false;
                     attachToProcessException = e;
                     attachToProcessEvent.Set();
                 }

@@ -57,7 +57,7 @@ namespace Veldevik.Scripter.Debugger
         {
             if (debugger.State != DebuggerState.Paused)
             {
-                return GetInvalidStateEvaluationResult(requests);
+                return GetInvalidStateEvaluationResult(requests).ToArray();
             }
 
             var results = new List<ExpressionEvaluationResult>();
@@ -100,10 +100,15 @@ namespace Veldevik.Scripter.Debugger
                                 result.Children = children.Select(MakeResultItem).ToArray();
                             }
                         }
+                        catch (OperationCanceledException)
+                        {
+                            throw;
+                        }
                         catch (Exception exp)
                         {
                             result = new ExpressionEvaluationResult()
                             {
+                                Expression = request.Expression,
                                 Result = new ExpressionEvaluationResultItem()
                                 {
                                     Expression = request.Expression,

@@ -41,7 +41,7 @@ namespace Veldevik.Scripter.Debugger
             IEnumerable<ExpressionEvaluationRequest> requests, CancellationToken cancellationToken = default)
         {
             if (debugger.State != DebuggerState.Stopped) {
-                return GetInvalidStateEvaluationResult(requests);
+                return GetInvalidStateEvaluationResult(requests).ToArray();
             }
 
             var results = new List<ExpressionEvaluationResult>();
@@ -72,10 +72,15 @@ namespace Veldevik.Scripter.Debugger
                                 res.Children = children.Select(MakeResultItem).ToArray();
                             }
                         }
+                        catch (OperationCanceledException)
+                        {
+                            throw;
+                        }
                         catch (Exception ex)
                         {
                             res = new ExpressionEvaluationResult
                             {
+                                Expression = request.Expression,
                                 Result = new ExpressionEvaluationResultItem
                                 {
                                     Expression = request.Expression,

@@ -18,12 +18,12 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
 
         public static string RemoveAllSpecifiers(string expression)
         {
-            var specifierStart = expression.IndexOf(',');
-            if (specifierStart == -1)
+            var specifierStart = expression.LastIndexOf(',');
+            if (specifierStart == -1 || !expression.Substring(specifierStart + 1).Trim().All(char.IsLetter))
             {
                 return expression;
             }
-            return expression.Substring(0, specifierStart);
+            return RemoveAllSpecifiers(expression.Substring(0, specifierStart));
         }
     }
 }

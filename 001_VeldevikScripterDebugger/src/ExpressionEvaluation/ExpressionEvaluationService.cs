@@ -121,6 +121,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
         public EvaluationResult SetExpressionValue(string leftSideExpression, string rightSideExpression, CancellationToken cancellationToken)
         {
             var site = (IEvaluationProviderSite)this;
+            this.cancellationToken = cancellationToken;
             var result = site.EvaluateExpression(rightSideExpression);
             if (result.IsFailure)
             {
@@ -846,7 +847,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
             if (!resultIsSet)
             {
                 var argumentObjValues = new List<object>();
-                var argumentTypes = new List<Type>();
+                var argumentTypes = new List<Type> { invokeTargetType };
                 foreach (var argument in arguments)
                 {
                     object argumentValue;
@@ -892,7 +893,8 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
 
         private CorFunction FindConstructor(CorType corType, Type type, Type[] argumentTypes)
         {
-            var mi = type.GetConstructors().FirstOrDefault(x => x.GetParameters().Length == argumentTypes.Length);
+            var mi = type.GetConstructors().FirstOrDefault(x => x.GetParameters().Select(p => p.ParameterType.FullName).SequenceEqual(argumentTypes.Select(a => a.FullName)))
+                ?? type.GetConstructors().FirstOrDefault(x => x.GetParameters().Length == argumentTypes.Length);
 
             if (mi == null)
             {
@@ -1223,7 +1225,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
                 return false;
             }
 
-            return true;
+            return parameterTypesA.Zip(parameterTypesB, this.IsParameterTypeCompatible).All(x => x);
         }
 
         /// <summary>

@@ -51,7 +51,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
                     typeName = "System.Int32";
                     break;
                 case CorElementType.ELEMENT_TYPE_U4:
-                    typeName = "System.Uint32";
+                    typeName = "System.UInt32";
                     break;
                 case CorElementType.ELEMENT_TYPE_I8:
                     typeName = "System.Int64";

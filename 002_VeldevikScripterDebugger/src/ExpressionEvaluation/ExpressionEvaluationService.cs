@@ -118,7 +118,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
             finally
             {
                 evaluationInProgress = false;
-                cancellationToken = default;
+                this.cancellationToken = default;
             }
         }
 
@@ -126,6 +126,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
             string rightSideExpression, CancellationToken cancellationToken)
         {
             var thisT = this as IEvaluationProviderSite;
+            this.cancellationToken = cancellationToken;
             var rightSideValueResult = thisT.EvaluateExpression(rightSideExpression);
             if (rightSideValueResult.IsFailure)
             {
@@ -172,7 +173,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
             finally
             {
                 evaluationInProgress = false;
-                cancellationToken = default;
+                this.cancellationToken = default;
             }
         }
 
@@ -954,7 +955,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
             if (!retrievedProperty)
             {
                 var argumentsList = new List<object>();
-                var typeList = new List<Type>();
+                var typeList = new List<Type> { valType };
 
                 foreach (var argMdbgVal in arguments)
                 {
@@ -1358,7 +1359,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
                 return false;
             }
 
-            return true;
+            return parameterTypesA.Zip(parameterTypesB, this.IsParameterTypeCompatible).All(x => x);
         }
 
         private CorValue[] ProcessMethodInfo(MDbgValue[] arguments, ref string fullMethodName,

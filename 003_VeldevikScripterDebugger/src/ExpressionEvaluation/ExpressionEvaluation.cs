@@ -309,7 +309,8 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
 
         private static CorFunction FindConstructor(MDbgProcess process, CorType corType, Type type, Type[] argumentTypes)
         {
-            var constructorInfo = type.GetConstructors().FirstOrDefault(x => x.GetParameters().Length == argumentTypes.Length);
+            var constructorInfo = type.GetConstructors().FirstOrDefault(x => x.GetParameters().Select(p => p.ParameterType.FullName).SequenceEqual(argumentTypes.Select(a => a.FullName)))
+                ?? type.GetConstructors().FirstOrDefault(x => x.GetParameters().Length == argumentTypes.Length);
             if (constructorInfo == null)
             {
                 return null;

@@ -101,13 +101,14 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
             finally
             {
                 evaluationInProgress = false;
-                cancellationToken = default(CancellationToken);
+                this.cancellationToken = default(CancellationToken);
             }
         }
 
         public EvaluationResult SetExpressionValue(string leftSideExpression, string rightSideExpression, CancellationToken cancellationToken)
         {
             IEvaluationProviderSite site = this;
+            this.cancellationToken = cancellationToken;
 
             // evaluate the right-side first
             var result = site.EvaluateExpression(rightSideExpression);
@@ -151,7 +152,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
             finally
             {
                 evaluationInProgress = false;
-                cancellationToken = default(CancellationToken);
+                this.cancellationToken = default(CancellationToken);
             }
         }
 
@@ -616,7 +617,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
             if (!propertyInvoked)
             {
                 var methodArguments = new List<object>();
-                var methodArgumentsTypes = new List<Type>();
+                var methodArgumentsTypes = new List<Type> { valueType };
 
                 foreach (MDbgValue argument in arguments)
                 {
@@ -806,6 +807,10 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
                 {
                     o = EvaluateDebuggerDisplay(debuggerDisplayAttr, mv, metadata);
                 }
+                catch (OperationCanceledException)
+                {
+                    throw;
+                }
                 catch
                 {
                 }
@@ -980,7 +985,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
             if (parameterTypesB.Length != parameterTypesA.Length)
                 return false;
 
-            return true;
+            return parameterTypesA.Zip(parameterTypesB, this.IsParameterTypeCompatible).All(x => x);
         }
 
         private CorValue[] ProcessMethodInfo(MDbgValue[] arguments, ref string fullMethodName, bool isStatic, bool isProperty, CorValue instanceVal)
@@ -1071,7 +1076,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
                     {
                         try
                         {
-                            int argumentValue = (int)argument.CorValue.CastToGenericValue().GetValue();
+                            int argumentValue = Convert.ToInt32(argument.CorValue.CastToGenericValue().GetValue());
                             argumentList.Add(argumentValue);
                         }
                         catch

@@ -16,5 +16,7 @@ namespace Microsoft.Samples.Debugging.CorMetadata
         public IMetadataImport Importer { get; }
 
         public override int MetadataToken => typeImpl.MetadataToken;
+
+        public override string ToString() => typeImpl.ToString();
     }
 }

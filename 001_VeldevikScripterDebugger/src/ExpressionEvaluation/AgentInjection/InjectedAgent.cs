@@ -108,14 +108,14 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
                         indexInArray: indexInArray,
                         valueString: "null",
                         hasChildren: false,
-                        typeFullName: null,
-                        memberKind: default(EvaluatedMemberKind),
-                        visibility: default(EvaluatedMemberVisibility),
-                        isStatic: false);
+                        typeFullName: memberType.FullName,
+                        memberKind: memberKind,
+                        visibility: memberVisibility,
+                        isStatic: isStatic);
                 }
 
                 var valueType = value.GetType();
-                var hasChildren = !valueType.IsPrimitive && !valueType.IsEnum;
+                var hasChildren = !valueType.IsPrimitive && !valueType.IsEnum && valueType != typeof(string) && valueType != typeof(decimal);
                 return new InjectedAgentDto.ResultItemData(
                     name: name,
                     indexInArray: indexInArray,
@@ -128,6 +128,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
             }
             catch (Exception ex)
             {
+                ex = (ex as TargetInvocationException)?.InnerException ?? ex;
                 return new InjectedAgentDto.ResultItemData(
                     name: name,
                     indexInArray: indexInArray,

@@ -55,12 +55,10 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             else if (IsString(left.CorValue.ExactType.Type)
                 && IsString(right.CorValue.ExactType.Type))
             {
-                var resultValue = eval.CreateValue(left.CorValue.ExactType.Type, null);
-                var resultGenericValue = resultValue.CastToGenericValue();
-                resultGenericValue.SetValue((string)leftValue + (string)rightValue);
+                var resultValue = CreateStringValue((string)leftValue + (string)rightValue);
                 return new MDbgValue(Process,
                     string.Format("{0}+{1}", left.Name, right.Name),
-                    resultGenericValue);
+                    resultValue);
             }
             return null;
         }
@@ -89,8 +87,8 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             else if (IsString(left.CorValue.ExactType.Type)
                 && IsString(right.CorValue.ExactType.Type))
             {
-                var newValue = CreateStringValue((string)leftValue + (string)rightValue);
-                return new MDbgValue(Process, string.Empty, newValue);
+                left.Value = CreateStringValue((string)leftValue + (string)rightValue).CastToReferenceValue();
+                return left;
             }
             return null;
         }
@@ -280,7 +278,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             else if (IsNumeric(left.CorValue.ExactType.Type)
                 && IsNumeric(right.CorValue.ExactType.Type))
             {
-                if ((double)rightValue == 0)
+                if (GetNumericValue(rightValue) == 0)
                 {
                     return null;
                 }
@@ -289,11 +287,11 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
                     leftValue = (int)leftValue;
                     resultValue = eval.CreateValue(right.CorValue.ExactType.Type, null);
                     resultGenericValue = resultValue.CastToGenericValue();
-                    resultGenericValue.SetValue((int)leftValue / (double)rightValue);
+                    resultGenericValue.SetValue(GetNumericValue(leftValue) / GetNumericValue(rightValue));
                 }
                 else
                 {
-                    resultGenericValue.SetValue((double)leftValue / (double)rightValue);
+                    resultGenericValue.SetValue(GetNumericValue(leftValue) / GetNumericValue(rightValue));
                 }
             }
             else
@@ -327,11 +325,11 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             else if (IsNumeric(left.CorValue.ExactType.Type)
                 && IsNumeric(right.CorValue.ExactType.Type))
             {
-                if ((double)rightValue == 0)
+                if (GetNumericValue(rightValue) == 0)
                 {
                     return null;
                 }
-                left.Value = (double)leftValue / (double)rightValue;
+                left.Value = GetNumericValue(leftValue) / GetNumericValue(rightValue);
                 return left;
             }
             return null;
@@ -357,7 +355,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             else if (IsNumeric(left.CorValue.ExactType.Type)
                 && IsNumeric(right.CorValue.ExactType.Type))
             {
-                resultGenericValue.SetValue((int)leftValue == (int)rightValue);
+                resultGenericValue.SetValue(GetNumericValue(leftValue) == GetNumericValue(rightValue));
             }
             else if (IsString(left.CorValue.ExactType.Type)
                 && IsString(right.CorValue.ExactType.Type))
@@ -436,12 +434,12 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             var leftValue = EvaluateValue(left);
             var rightValue = EvaluateValue(right);
             CorEval eval = Process.Threads.Active.CorThread.CreateEval();
-            var resultValue = eval.CreateValue(left.CorValue.ExactType.Type, null);
+            var resultValue = eval.CreateValue(CorElementType.ELEMENT_TYPE_R8, null);
             var resultGenericValue = resultValue.CastToGenericValue();
             if (IsNumeric(left.CorValue.ExactType.Type)
                 && IsNumeric(right.CorValue.ExactType.Type))
             {
-                resultGenericValue.SetValue(Math.Pow((double)leftValue, (double)rightValue));
+                resultGenericValue.SetValue(Math.Pow(GetNumericValue(leftValue), GetNumericValue(rightValue)));
             }
             else
             {
@@ -461,12 +459,12 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             var leftValue = EvaluateValue(left);
             var rightValue = EvaluateValue(right);
             CorEval eval = Process.Threads.Active.CorThread.CreateEval();
-            var resultValue = eval.CreateValue(left.CorValue.ExactType.Type, null);
+            var resultValue = eval.CreateValue(CorElementType.ELEMENT_TYPE_BOOLEAN, null);
             var resultGenericValue = resultValue.CastToGenericValue();
             if (IsNumeric(left.CorValue.ExactType.Type)
                 && IsNumeric(right.CorValue.ExactType.Type))
             {
-                resultGenericValue.SetValue((int)leftValue > (int)rightValue);
+                resultGenericValue.SetValue(GetNumericValue(leftValue) > GetNumericValue(rightValue));
             }
             else
             {
@@ -486,12 +484,12 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             var leftValue = EvaluateValue(left);
             var rightValue = EvaluateValue(right);
             CorEval eval = Process.Threads.Active.CorThread.CreateEval();
-            var resultValue = eval.CreateValue(left.CorValue.ExactType.Type, null);
+            var resultValue = eval.CreateValue(CorElementType.ELEMENT_TYPE_BOOLEAN, null);
             var resultGenericValue = resultValue.CastToGenericValue();
             if (IsNumeric(left.CorValue.ExactType.Type)
                 && IsNumeric(right.CorValue.ExactType.Type))
             {
-                resultGenericValue.SetValue((int)leftValue >= (int)rightValue);
+                resultGenericValue.SetValue(GetNumericValue(leftValue) >= GetNumericValue(rightValue));
             }
             else
             {
@@ -565,12 +563,12 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             var leftValue = EvaluateValue(left);
             var rightValue = EvaluateValue(right);
             CorEval eval = Process.Threads.Active.CorThread.CreateEval();
-            var resultValue = eval.CreateValue(left.CorValue.ExactType.Type, null);
+            var resultValue = eval.CreateValue(CorElementType.ELEMENT_TYPE_BOOLEAN, null);
             var resultGenericValue = resultValue.CastToGenericValue();
             if (IsNumeric(left.CorValue.ExactType.Type)
                 && IsNumeric(right.CorValue.ExactType.Type))
             {
-                resultGenericValue.SetValue((int)leftValue < (int)rightValue);
+                resultGenericValue.SetValue(GetNumericValue(leftValue) < GetNumericValue(rightValue));
             }
             else
             {
@@ -590,12 +588,12 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             var leftValue = EvaluateValue(left);
             var rightValue = EvaluateValue(right);
             CorEval eval = Process.Threads.Active.CorThread.CreateEval();
-            var resultValue = eval.CreateValue(left.CorValue.ExactType.Type, null);
+            var resultValue = eval.CreateValue(CorElementType.ELEMENT_TYPE_BOOLEAN, null);
             var resultGenericValue = resultValue.CastToGenericValue();
             if (IsNumeric(left.CorValue.ExactType.Type)
                 && IsNumeric(right.CorValue.ExactType.Type))
             {
-                resultGenericValue.SetValue((int)leftValue <= (int)rightValue);
+                resultGenericValue.SetValue(GetNumericValue(leftValue) <= GetNumericValue(rightValue));
             }
             else
             {
@@ -711,11 +709,12 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             else if (IsNumeric(left.CorValue.ExactType.Type)
                 && IsNumeric(right.CorValue.ExactType.Type))
             {
-                if ((double)rightValue == 0)
+                if (GetNumericValue(rightValue) == 0)
                 {
                     return null;
                 }
-                resultGenericValue.SetValue((double)leftValue % (double)rightValue);
+                resultGenericValue = eval.CreateValue(CorElementType.ELEMENT_TYPE_R8, null).CastToGenericValue();
+                resultGenericValue.SetValue(GetNumericValue(leftValue) % GetNumericValue(rightValue));
             }
             else
             {
@@ -750,11 +749,11 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             else if (IsNumeric(left.CorValue.ExactType.Type)
                 && IsNumeric(right.CorValue.ExactType.Type))
             {
-                if ((double)rightValue == 0)
+                if (GetNumericValue(rightValue) == 0)
                 {
                     return null;
                 }
-                left.Value = (double)leftValue % (double)rightValue;
+                left.Value = GetNumericValue(leftValue) % GetNumericValue(rightValue);
                 return left;
             }
             return null;
@@ -779,7 +778,8 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             else if (IsNumeric(left.CorValue.ExactType.Type)
                 && IsNumeric(right.CorValue.ExactType.Type))
             {
-                resultGenericValue.SetValue((double)leftValue * (double)rightValue);
+                resultGenericValue = eval.CreateValue(CorElementType.ELEMENT_TYPE_R8, null).CastToGenericValue();
+                resultGenericValue.SetValue(GetNumericValue(leftValue) * GetNumericValue(rightValue));
             }
             else
             {
@@ -808,7 +808,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             else if (IsNumeric(left.CorValue.ExactType.Type)
                 && IsNumeric(right.CorValue.ExactType.Type))
             {
-                left.Value = (double)leftValue * (double)rightValue;
+                left.Value = GetNumericValue(leftValue) * GetNumericValue(rightValue);
                 return left;
             }
             return null;
@@ -823,7 +823,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             var leftValue = EvaluateValue(left);
             var rightValue = EvaluateValue(right);
             CorEval eval = Process.Threads.Active.CorThread.CreateEval();
-            var resultValue = eval.CreateValue(left.CorValue.ExactType.Type, null);
+            var resultValue = eval.CreateValue(CorElementType.ELEMENT_TYPE_BOOLEAN, null);
             var resultGenericValue = resultValue.CastToGenericValue();
             if (IsBool(left.CorValue.ExactType.Type)
                 && IsBool(right.CorValue.ExactType.Type))
@@ -833,7 +833,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             else if (IsNumeric(left.CorValue.ExactType.Type)
                 && IsNumeric(right.CorValue.ExactType.Type))
             {
-                resultGenericValue.SetValue(!((int)leftValue == (int)rightValue));
+                resultGenericValue.SetValue(!(GetNumericValue(leftValue) == GetNumericValue(rightValue)));
             }
             else if (IsString(left.CorValue.ExactType.Type)
                 && IsString(right.CorValue.ExactType.Type))
@@ -909,11 +909,13 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             var resultGenericValue = resultValue.CastToGenericValue();
             if (IsInteger(mv.CorValue.ExactType.Type))
             {
-                resultGenericValue.SetValue((int)value - 1);
+                resultGenericValue.SetValue((int)value);
+                mv.Value = (int)value - 1;
             }
             else if (IsNumeric(mv.CorValue.ExactType.Type))
             {
-                resultGenericValue.SetValue((double)value - 1);
+                resultGenericValue.SetValue(GetNumericValue(value));
+                mv.Value = GetNumericValue(value) - 1;
             }
             else
             {
@@ -931,11 +933,13 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             var resultGenericValue = resultValue.CastToGenericValue();
             if (IsInteger(mv.CorValue.ExactType.Type))
             {
-                resultGenericValue.SetValue((int)value + 1);
+                resultGenericValue.SetValue((int)value);
+                mv.Value = (int)value + 1;
             }
             else if (IsNumeric(mv.CorValue.ExactType.Type))
             {
-                resultGenericValue.SetValue((double)value + 1);
+                resultGenericValue.SetValue(GetNumericValue(value));
+                mv.Value = GetNumericValue(value) + 1;
             }
             else
             {
@@ -954,10 +958,12 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             if (IsInteger(mv.CorValue.ExactType.Type))
             {
                 resultGenericValue.SetValue((int)value - 1);
+                mv.Value = (int)value - 1;
             }
             else if (IsNumeric(mv.CorValue.ExactType.Type))
             {
-                resultGenericValue.SetValue((double)value - 1);
+                resultGenericValue.SetValue(GetNumericValue(value) - 1);
+                mv.Value = GetNumericValue(value) - 1;
             }
             else
             {
@@ -976,10 +982,12 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             if (IsInteger(mv.CorValue.ExactType.Type))
             {
                 resultGenericValue.SetValue((int)value + 1);
+                mv.Value = (int)value + 1;
             }
             else if (IsNumeric(mv.CorValue.ExactType.Type))
             {
-                resultGenericValue.SetValue((double)value + 1);
+                resultGenericValue.SetValue(GetNumericValue(value) + 1);
+                mv.Value = GetNumericValue(value) + 1;
             }
             else
             {
@@ -1119,7 +1127,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             }
             else if (IsNumeric(mv.CorValue.ExactType.Type))
             {
-                resultGenericValue.SetValue(-(double)value);
+                resultGenericValue.SetValue(-GetNumericValue(value));
             }
             else
             {
@@ -1142,7 +1150,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             }
             else if (IsNumeric(mv.CorValue.ExactType.Type))
             {
-                resultGenericValue.SetValue((double)value);
+                resultGenericValue.SetValue(GetNumericValue(value));
             }
             else
             {
@@ -1170,6 +1178,10 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             if (genericValue != null && !mv.IsComplexType && !mv.IsArrayType)
             {
                 result = genericValue.GetValue();
+                if (IsInteger(mv.CorValue.ExactType.Type))
+                {
+                    result = Convert.ToInt32(result);
+                }
             }
             else
             {
@@ -1184,7 +1196,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             {
                 return (int)value;
             }
-            return (double)value;
+            return Convert.ToDouble(value);
         }
 
         private bool IsBool(CorElementType type)

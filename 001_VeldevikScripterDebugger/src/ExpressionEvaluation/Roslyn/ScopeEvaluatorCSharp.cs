@@ -117,8 +117,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
                 case SyntaxKind.NamespaceDeclaration:
                     var nsp = (NamespaceDeclarationSyntax)snode;
                     if (nsp != null)
-                        if (nsp.Name is IdentifierNameSyntax)
-                            return ((IdentifierNameSyntax)nsp.Name).Identifier.Text;
+                        return GetIdentifierName(nsp.Name);
 
                     return string.Empty;
                 case SyntaxKind.InterfaceDeclaration:
@@ -230,6 +229,9 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
                             return str.Identifier.Text;
 
                         return string.Empty;
+                    case SyntaxKind.InterfaceDeclaration:
+                    case SyntaxKind.RecordDeclaration:
+                        return ((TypeDeclarationSyntax)snode).Identifier.Text;
                     default:
                         return ClassNodeName(snode.Parent);
                 }

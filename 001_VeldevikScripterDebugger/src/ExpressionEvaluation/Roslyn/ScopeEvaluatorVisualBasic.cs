@@ -196,7 +196,8 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
                                     id.Identifier.Text;
                             }
 
-                            fieldName += name;
+                            fieldName = fieldName != string.Empty ? string.Format(
+                                "{0}, {1}", fieldName, name) : name;
                         }
 
                         return fieldName;
@@ -266,6 +267,12 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
                         var str = (StructureBlockSyntax)snode;
                         if (str != null)
                             return str.StructureStatement.Identifier.Text;
+
+                        return string.Empty;
+                    case SyntaxKind.ModuleBlock:
+                        var mdl = (ModuleBlockSyntax)snode;
+                        if (mdl != null)
+                            return mdl.ModuleStatement.Identifier.Text;
 
                         return string.Empty;
                     default:

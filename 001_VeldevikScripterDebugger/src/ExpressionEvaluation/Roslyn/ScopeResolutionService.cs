@@ -147,7 +147,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
                     Path.GetDirectoryName(path),
                     true) == 0)
                 {
-                    path = path.Replace(relativePath.LocalPath, string.Empty);
+                    path = Path.GetFileName(path);
                 }
                 else
                 {

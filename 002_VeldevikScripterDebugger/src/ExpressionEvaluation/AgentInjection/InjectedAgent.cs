@@ -111,7 +111,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
 
                 var dims = Enumerable.Range(0, arr.Rank).Select(arr.GetLength).ToArray();
                 Func<int, int, int> product = (i1, i2) => i1 * i2;
-                return dims.Select((a, n) => (i / dims.Take(n).Aggregate(1, product)) % a).ToArray();
+                return dims.Select((a, n) => (i / dims.Skip(n + 1).Aggregate(1, product)) % a).ToArray();
             }
 
             var items = new List<InjectedAgentDto.ResultItemData>();
@@ -204,15 +204,16 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
                 var value = getValue();
                 if (value == null)
                 {
-                    return new InjectedAgentDto.ResultItemData(name, indicesInArray, "null", false, null, EvaluatedMemberKind.None, EvaluatedMemberVisibility.None, false);
+                    return new InjectedAgentDto.ResultItemData(name, indicesInArray, "null", false, memberType.FullName, memberKind, memberVisibility, isStatic);
                 }
 
                 var valueType = value.GetType();
-                var hasChildren = !valueType.IsPrimitive && !valueType.IsEnum;
+                var hasChildren = !valueType.IsPrimitive && !valueType.IsEnum && valueType != typeof(string) && valueType != typeof(decimal);
                 return new InjectedAgentDto.ResultItemData(name, indicesInArray, GetStringValue(value), hasChildren, memberType.FullName, memberKind, memberVisibility, isStatic);
             }
             catch (Exception ex)
             {
+                ex = (ex as TargetInvocationException)?.InnerException ?? ex;
                 return new InjectedAgentDto.ResultItemData(name, indicesInArray, ex.GetType().Name + " " + ex.Message);
             }
         }

@@ -127,7 +127,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
                     if (node.Kind() == SyntaxKind.ConstructorDeclaration || node.Kind() == SyntaxKind.MethodDeclaration
                         || node.Kind() == SyntaxKind.DestructorDeclaration)
                     {
-                        string classname = ClassNodeName(node);
+                        string classname = string.Join("+", node.Ancestors().OfType<TypeDeclarationSyntax>().Reverse().Select(ClassNodeName));
                         return classname;
                     }
 
@@ -311,6 +311,9 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
                         }
 
                         return string.Empty;
+                    case SyntaxKind.InterfaceDeclaration:
+                    case SyntaxKind.RecordDeclaration:
+                        return ((TypeDeclarationSyntax)snode).Identifier.Text;
                     default:
                         return ClassNodeName(snode.Parent);
                 }
@@ -425,9 +428,9 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
                     return string.Empty;
                 case SyntaxKind.NamespaceDeclaration:
                     var namespaceDeclarationSyntax = (NamespaceDeclarationSyntax)snode;
-                    if (namespaceDeclarationSyntax != null && namespaceDeclarationSyntax.Name is IdentifierNameSyntax)
+                    if (namespaceDeclarationSyntax != null)
                     {
-                        return ((IdentifierNameSyntax)namespaceDeclarationSyntax.Name).Identifier.Text;
+                        return GetIdentifierName(namespaceDeclarationSyntax.Name);
                     }
 
                     return string.Empty;

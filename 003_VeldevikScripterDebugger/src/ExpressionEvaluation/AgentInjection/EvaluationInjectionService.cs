@@ -70,6 +70,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
 				if (item.ErrorMessage != null)
 				{
 					yield return new ErrorEvaluationResult(childExpression, name, item.ErrorMessage);
+					continue;
 				}
 
 				var metadata = new EvaluatedMemberMetadata(typeName: item.TypeFullName, kind: item.MemberKind,

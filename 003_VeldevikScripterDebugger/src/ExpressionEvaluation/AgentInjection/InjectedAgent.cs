@@ -113,7 +113,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
 				int[] dims = Enumerable.Range(0, arr.Rank).Select(arr.GetLength).ToArray();
 
 				Func<int, int, int> product = (i1, i2) => i1 * i2;
-				return dims.Select((a, n) => i / dims.Take(n).Aggregate(1, product) % a).ToArray();
+				return dims.Select((a, n) => i / dims.Skip(n + 1).Aggregate(1, product) % a).ToArray();
 			}
 		}
 
@@ -192,11 +192,12 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
 			{
 				var value = getValue();
 				if (value == null)
-					return new InjectedAgentDto.ResultItemData(name, indicesInArray, "null");
+					return new InjectedAgentDto.ResultItemData(name, indicesInArray, "null", false, memberType: memberType.FullName,
+						memberKind: kind, memberVisibility: visibility, isStatic: isStatic);
 
 				var valueType = value.GetType();
 
-				bool hasChildren = valueType.IsPrimitive == false && valueType.IsEnum == false;
+				bool hasChildren = valueType.IsPrimitive == false && valueType.IsEnum == false && valueType != typeof(string) && valueType != typeof(decimal);
 				string valueString = GetStringValue(value);
 
 				return new InjectedAgentDto.ResultItemData(name, indicesInArray, valueString, hasChildren, memberType: memberType.FullName,
@@ -204,6 +205,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
 			}
 			catch (Exception e)
 			{
+				e = (e as TargetInvocationException)?.InnerException ?? e;
 				return new InjectedAgentDto.ResultItemData(name, indicesInArray, e.GetType().Name + " " + e.Message);
 			}
 		}

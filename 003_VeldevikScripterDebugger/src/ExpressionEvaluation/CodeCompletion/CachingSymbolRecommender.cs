@@ -15,6 +15,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.CodeCompletion
         private ISymbolRecommender recommender;
         private IEnumerable<Symbol> cachedSymbols;
         private string lastExpression;
+        private bool lastExcludeKeywords;
         private ISet<char> expressionSeparators;
         private KeyConfiguration keyConfiguration;
 
@@ -43,7 +44,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.CodeCompletion
             int positionInExpression,
             bool excludeKeywords)
         {
-            if (this.NeedToClearCache(expressionToEvaluate, positionInExpression))
+            if (this.NeedToClearCache(expressionToEvaluate, positionInExpression) || excludeKeywords != this.lastExcludeKeywords)
             {
                 this.cachedSymbols = null;
             }
@@ -57,6 +58,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.CodeCompletion
             }
 
             this.lastExpression = expressionToEvaluate;
+            this.lastExcludeKeywords = excludeKeywords;
 
             return this.cachedSymbols;
         }

@@ -178,7 +178,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             var qualifiedNameSyntax = expression as QualifiedNameSyntax;
             if (qualifiedNameSyntax != null)
             {
-                return Process.ResolveType(qualifiedNameSyntax.GetText().ToString());
+                return Process.ResolveType(qualifiedNameSyntax.ToString());
             }
 
             return null;
@@ -472,7 +472,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
                     else
                     {
                         // it can be a member of type, e.g. String.Empty
-                        return TryEvaluateType(memberAccessExpressionSyntax.ToFullString());
+                        return TryEvaluateType(memberAccessExpressionSyntax.ToString());
                     }
 
                 case SyntaxKind.InvocationExpression:
@@ -508,6 +508,11 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             var type = EvaluateType(node.Type, out corType);
 
             var args = EvaluateArguments(node.ArgumentList);
+            if (args.Contains(null))
+            {
+                return null;
+            }
+
             return ExpressionEvaluatorUtilities.CreateNewObject(
                 Process, corType, type, args.Select(x => x.CorValue).ToArray());
         }

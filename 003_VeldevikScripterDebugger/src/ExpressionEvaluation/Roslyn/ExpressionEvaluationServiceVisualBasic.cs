@@ -265,7 +265,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
 						{
 							return value.GetArrayItem(EvaluateArguments(
 								invocationExpression.ArgumentList)
-								.Select(x => (int)x.CorValue.CastToGenericValue().GetValue())
+								.Select(x => Convert.ToInt32(x.CorValue.CastToGenericValue().GetValue()))
 								.ToArray());
 						}
 					}
@@ -394,7 +394,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
 					if (memberValue != null)
 						return memberValue;
 
-					return TryEvaluateType(node.ToFullString());
+					return TryEvaluateType(node.ToString());
 			}
 
 			return null;
@@ -405,7 +405,9 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
 		{
 			Microsoft.Samples.Debugging.CorDebug.CorType corType;
 			Type type = EvaluateType(node.Type, out corType);
-			var args = EvaluateArguments(node.ArgumentList);
+			var args = node.ArgumentList == null ? new Microsoft.Samples.Debugging.MdbgEngine.MDbgValue[0] : EvaluateArguments(node.ArgumentList);
+			if (args.Contains(null))
+				return null;
 
 			return ExpressionEvaluatorUtilities.CreateNewObject(Process, corType, type,
 				args.Select(x => x.CorValue).ToArray());
@@ -465,7 +467,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
 			var qName = expression as QualifiedNameSyntax;
 			if (qName != null)
 			{
-				return Process.ResolveType(qName.GetText().ToString());
+				return Process.ResolveType(qName.ToString());
 			}
 
 			return null;

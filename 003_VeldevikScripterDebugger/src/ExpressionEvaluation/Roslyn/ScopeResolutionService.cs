@@ -109,7 +109,13 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             }
 
             var root = syntaxTree.GetRoot();
-            var node = root.FindNode(new TextSpan(GetPosFromPosition(syntaxTree, position), 0));
+            var pos = GetPosFromPosition(syntaxTree, position);
+            if (pos < 0)
+            {
+                return result;
+            }
+
+            var node = root.FindNode(new TextSpan(pos, 0));
 
             if (isCSharp)
             {
@@ -179,7 +185,13 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             }
 
             var root = syntaxTree.GetRoot();
-            var node = root.FindNode(new TextSpan(GetPosFromPosition(syntaxTree, position), 0));
+            var pos = GetPosFromPosition(syntaxTree, position);
+            if (pos < 0)
+            {
+                return null;
+            }
+
+            var node = root.FindNode(new TextSpan(pos, 0));
 
             if (isCSharp)
             {

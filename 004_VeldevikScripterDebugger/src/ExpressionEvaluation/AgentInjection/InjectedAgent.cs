@@ -123,7 +123,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
 
                 var dims = Enumerable.Range(0, arr.Rank).Select(arr.GetLength).ToArray();
                 Func<int, int, int> product = (i1, i2) => i1 * i2;
-                return dims.Select((a, n) => (i / dims.Take(n).Aggregate(1, product)) % a).ToArray();
+                return dims.Select((a, n) => (i / dims.Skip(n + 1).Aggregate(1, product)) % a).ToArray();
             }
 
             var array = (Array)parentValue;
@@ -437,16 +437,16 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
                         indicesInArray,
                         "null",
                         hasChildren: false,
-                        typeFullName: null,
-                        memberKind: EvaluatedMemberKind.Unknown,
-                        visibility: EvaluatedMemberVisibility.Unknown,
-                        isStatic: false);
+                        typeFullName: memberType.FullName,
+                        memberKind: memberKind,
+                        visibility: memberVisibility,
+                        isStatic: isStatic);
                 }
 
                 var valueType = value.GetType();
 
                 var type = evaluateType ? value.GetType() : memberType;
-                bool isComplex = !valueType.IsPrimitive && !valueType.IsEnum;
+                bool isComplex = !valueType.IsPrimitive && !valueType.IsEnum && valueType != typeof(string) && valueType != typeof(decimal);
 
                 return new InjectedAgentDto.ResultItemData(
                     name,
@@ -460,6 +460,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
             }
             catch (Exception ex)
             {
+                ex = (ex as TargetInvocationException)?.InnerException ?? ex;
                 return new InjectedAgentDto.ResultItemData(name, indicesInArray, ex.GetType().Name + " " + ex.Message);
             }
         }

@@ -75,6 +75,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.CodeCompletion
 
             document = workspace.CurrentSolution.GetDocument(docId);
             var semanticModel = document?.GetSemanticModelAsync().Result;
+            ApplySolutionChanges(workspace, s => s.WithDocumentSyntaxRoot(docId, tree.GetRoot()));
 
             return new SyntaxData(host, null, document, semanticModel, treeWithAddedExpression, positionInTree);
         }
@@ -161,6 +162,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.CodeCompletion
             {
                 var newSolution = action(solution);
                 changed = workspace.TryApplyChanges(newSolution);
+                solution = workspace.CurrentSolution;
 
             } while (!changed);
         }
