@@ -1942,7 +1942,6 @@ namespace Veldevik.Scripter.Debugger
                 if (hostProcess != null)
                 {
                     hostProcess = null;
-                    processAttached = false;
                 }
 
                 RaiseDebuggingStopped(new DebuggingStoppedEventArgs());

@@ -1817,7 +1817,6 @@ namespace Veldevik.Scripter.Debugger
                 if (hostProcess != null)
                 {
                     hostProcess = null;
-                    processAttached = false;
                 }
 
                 RaiseDebuggingStopped(new DebuggingStoppedEventArgs());
