@@ -94,6 +94,7 @@ End Class
                 Assert.Equal("\"Ada\"", session.Evaluate("person.Name"));
                 Assert.Equal("\"WORLD\"", session.Evaluate("name.ToUpper()"));
                 Assert.Equal("4", session.Evaluate("Math.Max(a, count)"));
+                Assert.Equal("\"\"", session.Evaluate("Convert.ToString(null)"));
                 Assert.Equal(Math.PI.ToString(), session.Evaluate("PI"));
                 Assert.Equal("2", session.Evaluate("numbers[1]"));
                 Assert.Equal("5", session.Evaluate("list[1]"));

@@ -211,9 +211,8 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
                 if (nullValue == null)
                 {
                     var objType = process.ResolveType("System.Object");
-                    var module = process.Modules.Lookup(objType.Class.Module);
-                    var type = module.Importer.GetType(objType.Class.Token);
-                    nullValue = ExpressionEvaluatorUtilities.CreateNewObject(process, objType, type);
+                    nullValue = new MDbgValue(process, process.Threads.Active.CorThread.CreateEval()
+                        .CreateValue(CorElementType.ELEMENT_TYPE_CLASS, objType.Class));
                 }
 
                 return nullValue;

@@ -227,14 +227,9 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
                 if (nullValue == null)
                 {
                     CorType type = process.ResolveType("System.Object");
-                    MDbgModule module = process.Modules.Lookup(type.Class.Module);
-                    Type systemObjectType = module.Importer.GetType(type.Class.Token);
 
-                    nullValue = ExpressionEvaluatorUtilities.CreateNewObject(
-                        process,
-                        type,
-                        systemObjectType,
-                        new CorValue[0]);
+                    nullValue = new MDbgValue(process, process.Threads.Active.CorThread.CreateEval()
+                        .CreateValue(CorElementType.ELEMENT_TYPE_CLASS, type.Class));
                 }
 
                 return nullValue;

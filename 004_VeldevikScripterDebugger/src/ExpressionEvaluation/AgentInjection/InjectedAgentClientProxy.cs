@@ -198,10 +198,8 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
                 if (nullValue == null)
                 {
                     var type = process.ResolveType("System.Object");
-                    var mdbgModule = process.Modules.Lookup(type.Class.Module);
-                    var metadataType = mdbgModule.Importer.GetType(type.Class.Token);
-                    nullValue = ExpressionEvaluatorUtilities.CreateNewObject(
-                        process, type, metadataType, Array.Empty<CorValue>());
+                    nullValue = new MDbgValue(process, process.Threads.Active.CorThread.CreateEval()
+                        .CreateValue(CorElementType.ELEMENT_TYPE_CLASS, type.Class));
                 }
 
                 return nullValue;
