@@ -210,9 +210,8 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
             {
                 if (nullValue == null)
                 {
-                    var objType = process.ResolveType("System.Object");
                     nullValue = new MDbgValue(process, process.Threads.Active.CorThread.CreateEval()
-                        .CreateValue(CorElementType.ELEMENT_TYPE_CLASS, objType.Class));
+                        .CreateValue(CorElementType.ELEMENT_TYPE_CLASS, null));
                 }
 
                 return nullValue;

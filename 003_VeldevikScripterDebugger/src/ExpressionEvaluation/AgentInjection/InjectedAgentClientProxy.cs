@@ -226,10 +226,8 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
             {
                 if (nullValue == null)
                 {
-                    CorType type = process.ResolveType("System.Object");
-
                     nullValue = new MDbgValue(process, process.Threads.Active.CorThread.CreateEval()
-                        .CreateValue(CorElementType.ELEMENT_TYPE_CLASS, type.Class));
+                        .CreateValue(CorElementType.ELEMENT_TYPE_CLASS, null));
                 }
 
                 return nullValue;

@@ -197,9 +197,8 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
             {
                 if (nullValue == null)
                 {
-                    var type = process.ResolveType("System.Object");
                     nullValue = new MDbgValue(process, process.Threads.Active.CorThread.CreateEval()
-                        .CreateValue(CorElementType.ELEMENT_TYPE_CLASS, type.Class));
+                        .CreateValue(CorElementType.ELEMENT_TYPE_CLASS, null));
                 }
 
                 return nullValue;
