@@ -71,7 +71,6 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             }
             var leftValue = EvaluateValue(left);
             var rightValue = EvaluateValue(right);
-            CorEval eval = Process.Threads.Active.CorThread.CreateEval();
             if (IsInteger(left.CorValue.ExactType.Type)
                 && IsInteger(right.CorValue.ExactType.Type))
             {
@@ -101,7 +100,6 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             }
             var leftValue = EvaluateValue(left);
             var rightValue = EvaluateValue(right);
-            CorEval eval = Process.Threads.Active.CorThread.CreateEval();
             if (IsBool(left.CorValue.ExactType.Type)
                 && IsBool(right.CorValue.ExactType.Type))
             {
@@ -211,7 +209,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
                 return null;
             }
             return new MDbgValue(Process,
-                string.Format("{1} {0}", mv.Name, "~"),
+                string.Format("~ {0}", mv.Name),
                 resultGenericValue);
         }
 
@@ -284,7 +282,6 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
                 }
                 if (IsInteger(left.CorValue.ExactType.Type))
                 {
-                    leftValue = (int)leftValue;
                     resultValue = eval.CreateValue(right.CorValue.ExactType.Type, null);
                     resultGenericValue = resultValue.CastToGenericValue();
                     resultGenericValue.SetValue(GetNumericValue(leftValue) / GetNumericValue(rightValue));
@@ -311,7 +308,6 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             }
             var leftValue = EvaluateValue(left);
             var rightValue = EvaluateValue(right);
-            CorEval eval = Process.Threads.Active.CorThread.CreateEval();
             if (IsInteger(left.CorValue.ExactType.Type)
                 && IsInteger(right.CorValue.ExactType.Type))
             {
@@ -409,7 +405,6 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             }
             var leftValue = EvaluateValue(left);
             var rightValue = EvaluateValue(right);
-            CorEval eval = Process.Threads.Active.CorThread.CreateEval();
             if (IsBool(left.CorValue.ExactType.Type)
                 && IsBool(right.CorValue.ExactType.Type))
             {
@@ -446,7 +441,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
                 return null;
             }
             return new MDbgValue(Process,
-                string.Format("{0}{2}{1}", left.Name, right.Name, "^"),
+                string.Format("{0}^{1}", left.Name, right.Name),
                 resultGenericValue);
         }
 
@@ -502,8 +497,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
 
         protected MDbgValue EvaluateIdentifierExpression(string expression)
         {
-            var value = GetValueFromExpression(expression);
-            return value;
+            return GetValueFromExpression(expression);
         }
 
         protected MDbgValue EvaluateIs(MDbgValue left, Type type)
@@ -544,7 +538,6 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             }
             var leftValue = EvaluateValue(left);
             var rightValue = EvaluateValue(right);
-            CorEval eval = Process.Threads.Active.CorThread.CreateEval();
             if (IsInteger(left.CorValue.ExactType.Type)
                 && IsInteger(right.CorValue.ExactType.Type))
             {
@@ -637,13 +630,13 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
 
         protected MDbgValue EvaluateLogicalNot(MDbgValue mv, string operatorName)
         {
-            var mvalue = EvaluateValue(mv);
+            var value = EvaluateValue(mv);
             CorEval eval = Process.Threads.Active.CorThread.CreateEval();
             var resultValue = eval.CreateValue(mv.CorValue.ExactType.Type, null);
             var resultGenericValue = resultValue.CastToGenericValue();
             if (IsBool(mv.CorValue.ExactType.Type))
             {
-                resultGenericValue.SetValue(!(bool)mvalue);
+                resultGenericValue.SetValue(!(bool)value);
             }
             else
             {
@@ -733,9 +726,6 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             }
             var leftValue = EvaluateValue(left);
             var rightValue = EvaluateValue(right);
-            CorEval eval = Process.Threads.Active.CorThread.CreateEval();
-            var resultValue = eval.CreateValue(left.CorValue.ExactType.Type, null);
-            var resultGenericValue = resultValue.CastToGenericValue();
             if (IsInteger(left.CorValue.ExactType.Type)
                 && IsInteger(right.CorValue.ExactType.Type))
             {
@@ -798,7 +788,6 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             }
             var leftValue = EvaluateValue(left);
             var rightValue = EvaluateValue(right);
-            CorEval eval = Process.Threads.Active.CorThread.CreateEval();
             if (IsInteger(left.CorValue.ExactType.Type)
                 && IsInteger(right.CorValue.ExactType.Type))
             {
@@ -868,7 +857,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             CorEval eval = Process.Threads.Active.CorThread.CreateEval();
 
             var resultValue = eval.CreateValue(
-                int.TryParse(token.Text, out int x) ? CorElementType.ELEMENT_TYPE_I4 : CorElementType.ELEMENT_TYPE_R8,
+                int.TryParse(token.Text, out _) ? CorElementType.ELEMENT_TYPE_I4 : CorElementType.ELEMENT_TYPE_R8,
                 null);
             var resultGenericValue = resultValue.CastToGenericValue();
             resultGenericValue.SetValue(token.Value);
@@ -885,7 +874,6 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             }
             var leftValue = EvaluateValue(left);
             var rightValue = EvaluateValue(right);
-            CorEval eval = Process.Threads.Active.CorThread.CreateEval();
             if (IsBool(left.CorValue.ExactType.Type)
                 && IsBool(right.CorValue.ExactType.Type))
             {
@@ -1030,7 +1018,6 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             }
             var leftValue = EvaluateValue(left);
             var rightValue = EvaluateValue(right);
-            CorEval eval = Process.Threads.Active.CorThread.CreateEval();
             if (IsInteger(left.CorValue.ExactType.Type)
                 && IsInteger(right.CorValue.ExactType.Type))
             {
@@ -1055,7 +1042,6 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             }
             var leftValue = EvaluateValue(left);
             var rightValue = EvaluateValue(right);
-            CorEval eval = Process.Threads.Active.CorThread.CreateEval();
             if (IsInteger(left.CorValue.ExactType.Type)
                 && IsInteger(right.CorValue.ExactType.Type))
             {
@@ -1071,7 +1057,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             return null;
         }
 
-        protected MDbgValue EvaluateSubstruct(MDbgValue left, MDbgValue right)
+        protected MDbgValue EvaluateSubtract(MDbgValue left, MDbgValue right)
         {
             if (left == null || right == null)
             {
@@ -1105,14 +1091,12 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
 
         protected MDbgValue EvaluateThisExpression()
         {
-            var value = GetValueFromExpression("this");
-            return value;
+            return GetValueFromExpression("this");
         }
 
         protected MDbgValue EvaluateBaseExpression(string expression)
         {
-            var value = GetValueFromExpression(expression);
-            return value;
+            return GetValueFromExpression(expression);
         }
 
         protected MDbgValue EvaluateUnaryMinus(MDbgValue mv)
@@ -1134,7 +1118,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
                 return null;
             }
             return new MDbgValue(Process,
-                string.Format("{0}{1}", "-", mv.Name),
+                string.Format("-{0}", mv.Name),
                 resultGenericValue);
         }
 
@@ -1157,7 +1141,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
                 return null;
             }
             return new MDbgValue(Process,
-                string.Format("{0}{1}", "+", mv.Name),
+                string.Format("+{0}", mv.Name),
                 resultGenericValue);
         }
 

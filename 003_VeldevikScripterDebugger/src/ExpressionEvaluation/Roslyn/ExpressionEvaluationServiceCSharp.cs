@@ -426,7 +426,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
 
                 case SyntaxKind.SubtractExpression:
                     var subtractSyntax = node as BinaryExpressionSyntax;
-                    return EvaluateSubstruct(EvaluateNode(subtractSyntax.Left), EvaluateNode(subtractSyntax.Right));
+                    return EvaluateSubtract(EvaluateNode(subtractSyntax.Left), EvaluateNode(subtractSyntax.Right));
 
                 case SyntaxKind.FalseLiteralExpression:
                 case SyntaxKind.TrueLiteralExpression:

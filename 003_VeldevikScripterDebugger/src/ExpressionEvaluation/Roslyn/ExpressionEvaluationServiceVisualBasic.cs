@@ -355,7 +355,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
 
 				case SyntaxKind.SubtractExpression:
 					var subExpression = node as BinaryExpressionSyntax;
-					return EvaluateSubstruct(EvaluateNode(subExpression.Left),
+					return EvaluateSubtract(EvaluateNode(subExpression.Left),
 						EvaluateNode(subExpression.Right));
 
 				case SyntaxKind.FalseLiteralExpression:
