@@ -8,7 +8,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
 {
     class CapturedVariablesEvaluator
     {
-        private static readonly Tuple<string, string>[] SpecialCharatersEscapePairs = 
+        private static readonly Tuple<string, string>[] SpecialCharactersEscapePairs = 
         {
             Tuple.Create("$", "_dollar_"),
             Tuple.Create("<", "_openingbracket_"),
@@ -32,7 +32,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
         public static string UnescapeSpecialCharacters(string input)
         {
             var result = input;
-            foreach (var pair in SpecialCharatersEscapePairs)
+            foreach (var pair in SpecialCharactersEscapePairs)
             {
                 result = result.Replace(pair.Item2, pair.Item1);
             }
@@ -42,7 +42,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
         public static string EscapeSpecialCharacters(string input)
         {
             var result = input;
-            foreach (var pair in SpecialCharatersEscapePairs)
+            foreach (var pair in SpecialCharactersEscapePairs)
             {
                 result = result.Replace(pair.Item1, pair.Item2);
             }

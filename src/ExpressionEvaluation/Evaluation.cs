@@ -46,8 +46,8 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
                 return null;
             }
             var type = site.GetValueType(value);
-            var isAssignmentFromIList = type.GetInterfaces().Any(x => x.FullName == "System.Collections.IEnumerable");
-            if (isAssignmentFromIList)
+            var isEnumerable = type.GetInterfaces().Any(x => x.FullName == "System.Collections.IEnumerable");
+            if (isEnumerable)
             {
                 return new GroupEvaluationResult(AddFormatSpecifierToExpression(expression), "Results View", "Expanding the Results View will enumerate the IEnumerable", "ResultsView");
             }
@@ -61,14 +61,14 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
 
         public override IEnumerable<EvaluationResult> EvaluateChildren(string expression)
         {
-            var cmd = PrepareItemsExpression(expression);
+            var itemsExpression = PrepareItemsExpression(expression);
             IEnumerable<EvaluationResult> errorResult;
-            var result = GetParentValue(cmd, out errorResult);
+            var result = GetParentValue(itemsExpression, out errorResult);
             if (result == null)
             {
                 return errorResult;
             }
-            return Site.EvaluateMembersOrArrayElements(cmd, result, EvaluatedMemberAttributes.Instance | EvaluatedMemberAttributes.PublicAndProtected, null, null);
+            return Site.EvaluateMembersOrArrayElements(itemsExpression, result, EvaluatedMemberAttributes.Instance | EvaluatedMemberAttributes.PublicAndProtected, null, null);
         }
 
         // The expression of the items of the Results View.

@@ -21,8 +21,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
 			}
 
 			var type = site.GetValueType(value);
-			var isAssignmentFromIList = type.GetInterfaces().Any(x => x.FullName == "System.Collections.IList");
-			return isAssignmentFromIList;
+			return type.GetInterfaces().Any(x => x.FullName == "System.Collections.IList");
 		}
 
 		public override IEnumerable<EvaluationResult> EvaluateChildren(string expression)

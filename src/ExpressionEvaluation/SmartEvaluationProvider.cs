@@ -38,8 +38,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
 
 			if (!options.HasFlag(EvaluateChildrenOptions.IgnoreLists) && ListProvider.IsValueSupported(Site, parentInstance))
 			{
-				var lp = new ListProvider(Site);
-				return lp.EvaluateChildren(expression);
+				return new ListProvider(Site).EvaluateChildren(expression);
 			}
 
 			var result = new List<EvaluationResult>();
@@ -65,7 +64,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
 			return result;
 		}
 
-		private static bool IsTypeDevivedFrom(Type type, string baseTypeName)
+		private static bool IsTypeDerivedFrom(Type type, string baseTypeName)
 		{
 			var baseType = type.BaseType;
 			if (baseType == null)
@@ -77,7 +76,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
 				return true;
 			}
 
-			return IsTypeDevivedFrom(baseType, baseTypeName);
+			return IsTypeDerivedFrom(baseType, baseTypeName);
 		}
 
 		private static EvaluationResult MakeNonPublicInstanceMembersNode(string expression)
@@ -88,12 +87,12 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
 		private IEnumerable<EvaluationResult> GetPrivateWinFormsControlFields(string expression, DebuggerValue value)
 		{
 			// Check if value is descendant of System.Windows.Forms.Form type
-			if (!IsTypeDevivedFrom(Site.GetValueType(value), "System.Windows.Forms.Form"))
+			if (!IsTypeDerivedFrom(Site.GetValueType(value), "System.Windows.Forms.Form"))
 			{
 				return Enumerable.Empty<EvaluationResult>();
 			}
 			return Site.EvaluateMembersOrArrayElements(expression, value, EvaluatedMemberAttributes.Instance | EvaluatedMemberAttributes.PrivateAndInternal,
-				field => IsTypeDevivedFrom(field.FieldType, "System.Windows.Forms.Control"),
+				field => IsTypeDerivedFrom(field.FieldType, "System.Windows.Forms.Control"),
 				null);
 		}
 
