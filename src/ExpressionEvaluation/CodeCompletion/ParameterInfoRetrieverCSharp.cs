@@ -16,31 +16,31 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.CodeCompletion
 			ParameterInfo parameterInfo,
 			int currentSymbolIndex)
 		{
-			int i = currentSymbolIndex;
-			if (i < 0)
+			int index = currentSymbolIndex;
+			if (index < 0)
 			{
-				i = 0;
+				index = 0;
 			}
 
-			var symbol = parameterInfo.Symbols[i];
+			var symbol = parameterInfo.Symbols[index];
 			var builder = new StringBuilder();
 			builder.AppendFormat("{0} {1}(", symbol.ReturnType ?? "void", symbol.Name);
-			for (int i2 = 0; i2 < symbol.Parameters.Count; i2++)
+			for (int parameterIndex = 0; parameterIndex < symbol.Parameters.Count; parameterIndex++)
 			{
-				var p = symbol.Parameters[i2];
-				bool isSymbolActive = i2 == symbol.CurrentParameterIndex;
-				if (isSymbolActive)
+				var p = symbol.Parameters[parameterIndex];
+				bool isCurrentParameter = parameterIndex == symbol.CurrentParameterIndex;
+				if (isCurrentParameter)
 				{
 					builder.Append("<b>");
 				}
 
 				builder.AppendFormat("{0} {1}", p.Type, p.Name);
-				if (isSymbolActive)
+				if (isCurrentParameter)
 				{
 					builder.Append("</b>");
 				}
 
-				if (i2 < symbol.Parameters.Count - 1)
+				if (parameterIndex < symbol.Parameters.Count - 1)
 				{
 					builder.Append(",");
 				}
@@ -87,12 +87,12 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.CodeCompletion
 			var m = symbol as IMethodSymbol;
 			if (m != null)
 			{
-				foreach (var pr in m.Parameters)
+				foreach (var parameter in m.Parameters)
 				{
 					var p = new ParameterInfo.Symbol.Parameter(
-						pr.Name,
-						GetParameterDescription(documentationComment, pr),
-						GetTypeName(pr.Type));
+						parameter.Name,
+						GetParameterDescription(documentationComment, parameter),
+						GetTypeName(parameter.Type));
 					result.Add(p);
 				}
 			}
@@ -137,8 +137,8 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.CodeCompletion
 			SyntaxNode node,
 			int position)
 		{
-			int selectedIndex = 0;
-			int identifierIndex = 0;
+			int selectedArgumentIndex = 0;
+			int selectedSymbolIndex = 0;
 			List<ISymbol> symbols = new List<ISymbol>(0);
 			ArgumentListSyntax argument;
 			InvocationExpressionSyntax invocation;
@@ -153,31 +153,29 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.CodeCompletion
 			{
 				if (argInfos[i].IsSelected)
 				{
-					selectedIndex = i;
+					selectedArgumentIndex = i;
 					break;
 				}
 			}
 
-			if (selectedIndex < 0)
+			if (selectedArgumentIndex < 0)
 			{
 				return null;
 			}
 
 			SymbolInfo symbolSpecInfo = model.GetSpeculativeSymbolInfo(invocation.SpanStart, invocation.Expression, SpeculativeBindingOption.BindAsExpression);
-			var s = GetInvocationName(invocation);
-			var expressionStatementStart = invocation.Parent.SpanStart;
-			var expressionStatementEnd = invocation.Parent.Span.End;
+			var name = GetInvocationName(invocation);
 			if (symbolSpecInfo.Symbol == null)
 			{
 				if (symbolSpecInfo.CandidateSymbols.Length > 0)
 				{
 					var orderedSymbolInfo = FillSymbolInfoList(
 						symbolSpecInfo,
-						s)
+						name)
 						.OrderBy(t => t.Key.Count);
 
 					symbols = orderedSymbolInfo.Select(t => t.Value).ToList();
-					identifierIndex = symbols.IndexOf(orderedSymbolInfo.FirstOrDefault(t => t.Key.Count == argInfos.Length).Value);
+					selectedSymbolIndex = symbols.IndexOf(orderedSymbolInfo.FirstOrDefault(t => t.Key.Count == argInfos.Length).Value);
 				}
 			}
 			else
@@ -185,7 +183,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.CodeCompletion
 				symbols = new[] { symbolSpecInfo.Symbol }.ToList();
 			}
 
-			return new SymbolsInfo(symbols, identifierIndex, selectedIndex);
+			return new SymbolsInfo(symbols, selectedSymbolIndex, selectedArgumentIndex);
 		}
 
 		private static Dictionary<FilterSymbolInfo, ISymbol> FillSymbolInfoList(SymbolInfo symbolSpecInfo, string name)
@@ -275,7 +273,6 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.CodeCompletion
 
 			public FilterSymbolInfo(int count, string name)
 			{
-				this = default;
 				this.ArgumentsType = new string[count];
 
 				this.Count = count;
