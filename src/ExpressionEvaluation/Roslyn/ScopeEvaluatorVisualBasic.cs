@@ -152,7 +152,6 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             switch (snode.Kind())
             {
                 case SyntaxKind.NamespaceBlock:
-                    var nsp = (NamespaceBlockSyntax)snode;
                     return string.Empty;
                 case SyntaxKind.InterfaceBlock:
                     var intrf = (InterfaceBlockSyntax)snode;
@@ -173,13 +172,10 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
 
                     return string.Empty;
                 case SyntaxKind.EnumBlock:
-                    var enm = (EnumBlockSyntax)snode;
                     return string.Empty;
                 case SyntaxKind.PropertyBlock:
-                    var pd = (PropertyBlockSyntax)snode;
                     return string.Empty;
                 case SyntaxKind.EventBlock:
-                    var ed = (EventBlockSyntax)snode;
                     return string.Empty;
                 case SyntaxKind.FieldDeclaration:
                     var fd = (FieldDeclarationSyntax)snode;
@@ -224,7 +220,6 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
 
                     return string.Empty;
                 case SyntaxKind.UsingBlock:
-                    var usingBlck = (UsingBlockSyntax)snode;
                     return string.Empty;
             }
 
