@@ -714,9 +714,7 @@ namespace Veldevik.Scripter.Debugger
             // Re-initialize the script object using GenerateModulesOnDisk, if needed.
             ReinitializeScriptIfNeeded();
 
-            var host = ScriptRun.ScriptHost;
-            var compileFailed = host.CompileFailed;
-            if (compileFailed)
+            if (ScriptRun.ScriptHost.CompileFailed)
             {
                 return;
             }
@@ -1433,10 +1431,8 @@ namespace Veldevik.Scripter.Debugger
             }
 
             var managedName = Path.GetFileNameWithoutExtension(moduleName);
-            var result = MyCodeModules.Any(mn => managedName.Equals(
+            return MyCodeModules.Any(mn => managedName.Equals(
                 Path.GetFileNameWithoutExtension(mn), StringComparison.OrdinalIgnoreCase));
-
-            return result;
         }
 
         private bool IsRunToPositionBreakpoint(CorBreakpoint breakpoint)
@@ -1859,7 +1855,7 @@ namespace Veldevik.Scripter.Debugger
                 }
                 else if (ScriptRun != null)
                 {
-                    processFileName = ScriptRun?.ScriptHost.ExecutableModulePath;
+                    processFileName = ScriptRun.ScriptHost.ExecutableModulePath;
                 }
 
                 MyCodeModules = options.MyCodeModules;
