@@ -127,8 +127,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
                     if (node.Kind() == SyntaxKind.ConstructorDeclaration || node.Kind() == SyntaxKind.MethodDeclaration
                         || node.Kind() == SyntaxKind.DestructorDeclaration)
                     {
-                        string classname = string.Join("+", node.Ancestors().OfType<TypeDeclarationSyntax>().Reverse().Select(ClassNodeName));
-                        return classname;
+                        return string.Join("+", node.Ancestors().OfType<TypeDeclarationSyntax>().Reverse().Select(ClassNodeName));
                     }
 
                     node = node.Parent;
@@ -144,8 +143,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             }
 
             var namespaceName = GetAllEnclosingNamespaces(node).Last();
-            var fullQualifiedName = string.IsNullOrEmpty(namespaceName) ? className : namespaceName + "." + className;
-            return fullQualifiedName;
+            return string.IsNullOrEmpty(namespaceName) ? className : namespaceName + "." + className;
         }
 
         ////// <summary>
@@ -197,7 +195,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
         ////// </returns>
         public static IEnumerable<string> GetAllUsingDirectiveNamespaces(SyntaxNode root)
         {
-            return GetAllUsingDirectiveNamespaces(root, UsingDirectiveRetreivalMode.Using);
+            return GetAllUsingDirectiveNamespaces(root, UsingDirectiveRetrievalMode.Using);
         }
 
         ////// <summary>
@@ -211,7 +209,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
         ////// </returns>
         public static IEnumerable<string> GetUsingStaticTypeNames(SyntaxNode root)
         {
-            return GetAllUsingDirectiveNamespaces(root, UsingDirectiveRetreivalMode.UsingStatic);
+            return GetAllUsingDirectiveNamespaces(root, UsingDirectiveRetrievalMode.UsingStatic);
         }
 
         ////// <summary>
@@ -240,7 +238,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
 
         private static IEnumerable<string> GetAllUsingDirectiveNamespaces(
              SyntaxNode root,
-             UsingDirectiveRetreivalMode mode)
+             UsingDirectiveRetrievalMode mode)
         {
             var result = new List<string>();
 
@@ -253,10 +251,10 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
                     bool shouldCollect;
                     switch (mode)
                     {
-                        case UsingDirectiveRetreivalMode.Using:
+                        case UsingDirectiveRetrievalMode.Using:
                             shouldCollect = !isUsingStaticDirective;
                             break;
-                        case UsingDirectiveRetreivalMode.UsingStatic:
+                        case UsingDirectiveRetrievalMode.UsingStatic:
                             shouldCollect = isUsingStaticDirective;
                             break;
                         default:
@@ -296,18 +294,18 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
                 switch (snode.Kind())
                 {
                     case SyntaxKind.ClassDeclaration:
-                        var clsDelNode = (ClassDeclarationSyntax)snode;
-                        if (clsDelNode != null)
+                        var classDeclarationSyntax = (ClassDeclarationSyntax)snode;
+                        if (classDeclarationSyntax != null)
                         {
-                            return clsDelNode.Identifier.Text;
+                            return classDeclarationSyntax.Identifier.Text;
                         }
 
                         return string.Empty;
                     case SyntaxKind.StructDeclaration:
-                        var structDelNode = (StructDeclarationSyntax)snode;
-                        if (structDelNode != null)
+                        var structDeclarationSyntax = (StructDeclarationSyntax)snode;
+                        if (structDeclarationSyntax != null)
                         {
-                            return structDelNode.Identifier.Text;
+                            return structDeclarationSyntax.Identifier.Text;
                         }
 
                         return string.Empty;
@@ -381,21 +379,21 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
                     return string.Empty;
 
                 case SyntaxKind.FieldDeclaration:
-                    var fielddel = (FieldDeclarationSyntax)snode;
-                    if (fielddel != null)
+                    var fieldDeclarationSyntax = (FieldDeclarationSyntax)snode;
+                    if (fieldDeclarationSyntax != null)
                     {
-                        var fieldSubVarnames = string.Empty;
-                        for (int i = 0; i < fielddel.Declaration.Variables.Count; i++)
+                        var fieldVariableNames = string.Empty;
+                        for (int i = 0; i < fieldDeclarationSyntax.Declaration.Variables.Count; i++)
                         {
-                            fieldSubVarnames = fieldSubVarnames != string.Empty
+                            fieldVariableNames = fieldVariableNames != string.Empty
                                                    ? string.Format(
                                                        "{0} , {1}",
-                                                       fieldSubVarnames,
-                                                       fielddel.Declaration.Variables[i].Identifier.Text)
-                                                   : fielddel.Declaration.Variables[i].Identifier.Text;
+                                                       fieldVariableNames,
+                                                       fieldDeclarationSyntax.Declaration.Variables[i].Identifier.Text)
+                                                   : fieldDeclarationSyntax.Declaration.Variables[i].Identifier.Text;
                         }
 
-                        return fieldSubVarnames;
+                        return fieldVariableNames;
                     }
 
                     return string.Empty;
@@ -475,7 +473,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
             }
         }
 
-        private enum UsingDirectiveRetreivalMode
+        private enum UsingDirectiveRetrievalMode
         {
             Using,
             UsingStatic,
