@@ -1,12 +1,12 @@
-using NDebugger = Microsoft.Samples.Debugging.MdbgEngine;
+using Microsoft.Samples.Debugging.MdbgEngine;
 
 namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
 {
     internal class CorDebugValue : DebuggerValue
     {
-        public CorDebugValue(NDebugger.MDbgValue value) { this.Value = value; }
+        public CorDebugValue(MDbgValue value) { this.Value = value; }
 
-        public NDebugger.MDbgValue Value { get; private set; }
+        public MDbgValue Value { get; private set; }
 
         public override bool IsArrayType { get { return this.Value.IsArrayType; } }
 

@@ -8,8 +8,6 @@ using Microsoft.Samples.Debugging.CorDebug.NativeApi;
 using Microsoft.Samples.Debugging.CorMetadata;
 using Microsoft.Samples.Debugging.CorMetadata.NativeApi;
 using Microsoft.Samples.Debugging.MdbgEngine;
-using NDebug = Microsoft.Samples.Debugging.CorDebug;
-using NDebugger = Microsoft.Samples.Debugging.MdbgEngine;
 
 namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
 {
@@ -17,9 +15,9 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
 	{
 		private InvokeRequiredCheckCache invokeRequiredCheckCache;
 
-		private NDebugger.MDbgProcess process;
+		private MDbgProcess process;
 
-		public CrossThreadEvaluationChecker(NDebugger.MDbgProcess process)
+		public CrossThreadEvaluationChecker(MDbgProcess process)
 		{
 			this.process = process;
 		}
@@ -74,7 +72,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
 				var sb = new System.Text.StringBuilder();
 				sb.Capacity = cBuffer;
 				importer.GetTypeRefProps((int)baseToken, out resolutionScope, sb, sb.Capacity, out cBuffer);
-				CorClass baseClass = NDebugger.MDbgValue.GetTypeClass(process, process.ResolveType(sb.ToString()));
+				CorClass baseClass = MDbgValue.GetTypeClass(process, process.ResolveType(sb.ToString()));
 				derivedImporter = (IMetadataImport)process.Modules.Lookup(baseClass.Module).Importer.RawCOMObject;
 				return baseClass.Token;
 			}
@@ -133,7 +131,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
 
 			// Get the class of the argument
 			CorValue firstArgument = arguments[0];
-			CorClass exactClass = NDebugger.MDbgValue.GetTypeClass(process, firstArgument.ExactType);
+			CorClass exactClass = MDbgValue.GetTypeClass(process, firstArgument.ExactType);
 			bool exactClassDerivesFromSystemWindowsFormsControl;
 			if (!this.invokeRequiredCheckCache.ControlTypesCache.TryGetValue(exactClass, out exactClassDerivesFromSystemWindowsFormsControl))
 			{
@@ -166,8 +164,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
 			}
 			CorGenericValue value = evalResult.CastToGenericValue();
 			// dereferencing the value cast to CorGenericValue as boxed object
-			bool b = (bool)value.GetValue();
-			return b;
+			return (bool)value.GetValue();
 		}
 
 		internal class InvokeRequiredCheckCache
@@ -183,7 +180,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
 
 			public CorFunction InvokeRequiredFunction { get; set; }
 
-			public NDebugger.MDbgModule WinFormsModule { get; set; }
+			public MDbgModule WinFormsModule { get; set; }
 		}
 	}
 }
