@@ -336,8 +336,8 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
                         EvaluateNode(logicalAndExpressionSyntax.Right), "&&", false);
 
                 case SyntaxKind.LogicalNotExpression:
-                    var LogicalNotSyntax = node as PrefixUnaryExpressionSyntax;
-                    return EvaluateLogicalNot(EvaluateNode(LogicalNotSyntax.Operand), "!");
+                    var logicalNotSyntax = node as PrefixUnaryExpressionSyntax;
+                    return EvaluateLogicalNot(EvaluateNode(logicalNotSyntax.Operand), "!");
 
                 case SyntaxKind.LogicalOrExpression:
                     var logicalORSyntax = node as BinaryExpressionSyntax;
@@ -529,7 +529,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
 
             if (corType == null)
             {
-                throw new Exception("Cannot resolve type: " + node.ToString());
+                throw new Exception(ExpressionEvaluatorErrorMessages.CannotResolveType + node);
             }
 
             var cls = corType.Class;

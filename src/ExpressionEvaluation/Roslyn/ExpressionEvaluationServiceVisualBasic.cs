@@ -439,7 +439,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.Roslyn
 			corType = GetCorTypeFromExpression(node);
 
 			if (corType == null)
-				throw new Exception("Cannot resolve type: " + node);
+				throw new Exception(ExpressionEvaluatorErrorMessages.CannotResolveType + node);
 
 			var klass = corType.Class;
 
