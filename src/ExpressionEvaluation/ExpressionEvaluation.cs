@@ -121,7 +121,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
                 keyConfiguration.PrioritizeCaseSensitiveMatch = !isVisualBasic;
             }
 
-            return new CodeCompletionService(this.debugger?.ScriptRun, position, keyConfiguration);
+            return new CodeCompletionService(this.debugger.ScriptRun, position, keyConfiguration);
         }
     }
     internal static class ExpressionEvaluatorUtilities
@@ -286,12 +286,12 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
         // Give a generous 10 second delay for function evaluation before aborting.
         private static EvaluationStatus MonitorEvaluationStatus(CancellationToken cancellationToken, WaitHandle stopEvent)
         {
-            const int sampleFrequencySeconds = 10;
-            var ts = TimeSpan.FromSeconds(sampleFrequencySeconds);
+            const int evaluationTimeoutSeconds = 10;
+            var timeout = TimeSpan.FromSeconds(evaluationTimeoutSeconds);
             var evaluationTimer = new Stopwatch();
 
             evaluationTimer.Start();
-            while (evaluationTimer.Elapsed < ts)
+            while (evaluationTimer.Elapsed < timeout)
             {
                 if (stopEvent.WaitOne(TimeSpan.FromMilliseconds(500)))
                 {
