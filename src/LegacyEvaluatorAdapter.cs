@@ -32,14 +32,12 @@ namespace Veldevik.Scripter.Debugger
         public async Task<ExpressionEvaluationResult> EvaluateCurrentExceptionAsync(
             CancellationToken cancellationToken = default)
         {
-            var result = await EvaluateExpressionAsync(
+            return await EvaluateExpressionAsync(
                 new ExpressionEvaluationRequest("$exception")
                 {
                     ExpandValues = true
                 },
                 cancellationToken);
-
-            return result;
         }
 
         public async Task<ExpressionEvaluationResult> EvaluateExpressionAsync(
@@ -94,7 +92,7 @@ namespace Veldevik.Scripter.Debugger
                             {
                                 var children = expressionEvaluationService.EvaluateChildren(
                                     request.Expression,
-                                    Scripter.Debugger.ExpressionEvaluation.EvaluationOptions.LegacyAllMembersMode,
+                                    EvaluationOptions.LegacyAllMembersMode,
                                     cancellationToken);
 
                                 result.Children = children.Select(MakeResultItem).ToArray();
@@ -169,7 +167,7 @@ namespace Veldevik.Scripter.Debugger
         }
 
         private ExpressionEvaluationResultItem MakeResultItem(
-            Veldevik.Scripter.Debugger.ExpressionEvaluation.EvaluationResult result)
+            EvaluationResult result)
         {
             if (result is ValueEvaluationResult valueResult)
             {

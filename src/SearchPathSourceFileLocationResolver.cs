@@ -19,10 +19,10 @@ namespace Veldevik.Scripter.Debugger
 
             while (true)
             {
-                string path2 = Path.Combine(this.searchPath, path);
-                if (File.Exists(path2))
+                string candidatePath = Path.Combine(this.searchPath, path);
+                if (File.Exists(candidatePath))
                 {
-                    resolvedPath = path2;
+                    resolvedPath = candidatePath;
                     return true;
                 }
 

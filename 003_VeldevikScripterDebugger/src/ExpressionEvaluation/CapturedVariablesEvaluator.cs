@@ -17,7 +17,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
         public static string UnescapeSpecialCharacters(string input)
         {
             var result = input;
-            foreach (var pair in SpecialCharatersEscapePairs)
+            foreach (var pair in SpecialCharactersEscapePairs)
             {
                 result = result.Replace(pair.Item2, pair.Item1);
             }
@@ -27,7 +27,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
         public static string EscapeSpecialCharacters(string input)
         {
             var result = input;
-            foreach (var pair in SpecialCharatersEscapePairs)
+            foreach (var pair in SpecialCharactersEscapePairs)
             {
                 result = result.Replace(pair.Item1, pair.Item2);
             }
@@ -52,7 +52,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
             return locals.Where(x => x.Name.StartsWith("CS$<") && x.Name.Contains("8__"));
         }
 
-        private static readonly Tuple<string, string>[] SpecialCharatersEscapePairs = new []
+        private static readonly Tuple<string, string>[] SpecialCharactersEscapePairs = new []
         {
             Tuple.Create("$", "_dollar_"),
             Tuple.Create("<", "_openingbracket_"),
