@@ -118,7 +118,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
             try
             {
                 // update the value as per the user's selection
-                MDbgValue value = ((CorDebugValue)result.Value!).Value;
+                MDbgValue value = ((CorDebugValue)result.Value).Value;
 
                 // try setting the value by property access
                 if (!TrySetValueByPropertyAccess(leftSideExpression, value))
@@ -310,7 +310,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
             if (mv.IsFailure)
                 return GetErrorResult(expression, mv.ErrorMessage);
 
-            MDbgValue value = ((CorDebugValue)mv.Value!).Value;
+            MDbgValue value = ((CorDebugValue)mv.Value).Value;
             return GetExpressionEvaluationResult(expression, value);
         }
 
@@ -350,7 +350,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
             if (result.IsFailure)
                 return (ErrorEvaluationResult)site.GetExpressionEvaluationResult(leftSideExpression, result);
 
-            MDbgValue leftSideValue = ((CorDebugValue)result.Value!).Value;
+            MDbgValue leftSideValue = ((CorDebugValue)result.Value).Value;
             leftSideValue.Value = rightSideValue.CorValue;
             return null;
         }
@@ -376,18 +376,17 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
                 unescapeNextExpressionFunc = null;
             }
 
-            MDbgThread currentThread = this.process.Threads.Active;
             MDbgFrame currentFrame = this.getCurrentManagedFrameFunc();
             MDbgFunction currentMethod = currentFrame == null ? null : currentFrame.Function;
             if (currentMethod == null)
-                throw new Exception("Cannot retrieve managed stack frame.");
+                throw new Exception(ExpressionEvaluatorErrorMessages.CannotRetrieveManagedStackFrame);
 
             MDbgValue mv = null;
 
             if (expression == "this")
             {
                 if (currentMethod.MethodInfo.IsStatic)
-                    throw new Exception("Cannot reference 'this' in static context.");
+                    throw new Exception(ExpressionEvaluatorErrorMessages.CannotReferenceThisInStaticContext);
                 return currentMethod.GetArguments(currentFrame)[0];
             }
 
@@ -397,13 +396,13 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
             }
 
             MDbgValue[] locals = currentMethod.GetActiveLocalVars(currentFrame);
-            string capturedVariableBakingFieldExpression = CapturedVariablesEvaluator.TryFindCapturedVariableBackingField(expression, locals);
+            string capturedVariableBackingFieldExpression = CapturedVariablesEvaluator.TryFindCapturedVariableBackingField(expression, locals);
             // the lambda case: captured variable is embedded
             // into a lambda class field
-            if (capturedVariableBakingFieldExpression != null)
+            if (capturedVariableBackingFieldExpression != null)
             {
                 unescapeNextExpressionFunc = CapturedVariablesEvaluator.UnescapeSpecialCharacters;
-                return this.EvaluateExpression(capturedVariableBakingFieldExpression, out var _);
+                return this.EvaluateExpression(capturedVariableBackingFieldExpression, out var _);
             }
 
             mv = locals.FirstOrDefault(x => x.Name == expression);
@@ -426,8 +425,8 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
             else
             {
                 MDbgValue instance = currentMethod.GetArguments(currentFrame)[0];
-                MDbgValue mvv = EvaluateFieldOrMethod(instance, expression, currentFrame);
-                if (mvv == null)
+                MDbgValue fieldOrMethodValue = EvaluateFieldOrMethod(instance, expression, currentFrame);
+                if (fieldOrMethodValue == null)
                 {
                     if (CheckScriptHasGeneratedThisField(instance, out var generatedThisFieldName))
                     {
@@ -440,7 +439,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
                 }
                 else
                 {
-                    return mvv;
+                    return fieldOrMethodValue;
                 }
             }
 
@@ -900,7 +899,6 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
             {
                 Type type = classModule.Importer.GetType(MDbgValue.GetTypeClass(process, corType).Token);
                 MethodInfo[] methods = type.GetMethods(bindingFlags);
-                CorEval eval = process.Threads.Active.CorThread.CreateEval();
                 foreach (MethodInfo mi in methods)
                 {
                     if ((mi.Attributes & MethodAttributes.SpecialName) != 0
@@ -925,7 +923,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
 
             if (IsComplexType(value))
             {
-                return "{" + obj?.ToString() + "}";
+                return "{" + obj.ToString() + "}";
             }
             else if (value.TypeName == "System.String")
             {
@@ -980,7 +978,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
                 logFunc(message);
         }
 
-        private bool MethodParametersCompabible(Type[] parameterTypesA, Type[] parameterTypesB)
+        private bool MethodParametersCompatible(Type[] parameterTypesA, Type[] parameterTypesB)
         {
             if (parameterTypesB.Length != parameterTypesA.Length)
                 return false;
@@ -1032,7 +1030,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
                         if (firstCountResult == null && parameterTypes.Length == methodParameterTypes.Count)
                             firstCountResult = method;
 
-                        if (MethodParametersCompabible(methodParameterTypes.ToArray(), parameterTypes))
+                        if (MethodParametersCompatible(methodParameterTypes.ToArray(), parameterTypes))
                             return method;
                     }
                 }
@@ -1145,7 +1143,6 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
                 return EvaluateInvocationForPrimitiveValueType(instance, methodName, arguments);
             }
 
-            MDbgThread currentThread = this.Process.Threads.Active;
             MDbgFrame currentFrame = this.GetCurrentManagedFrameFunc();
             MDbgFunction currentMethod = currentFrame.Function;
 
@@ -1174,7 +1171,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
 
             string fullMethodName = String.Empty;
             var methodArgumentTypes = new List<Type>();
-            var paramsList = instance != null ? Enumerable.ToList(arguments) : Enumerable.ToList(arguments);
+            var paramsList = arguments.ToList();
             if (instance != null)
                 paramsList.Insert(0, instance);
 
@@ -1282,8 +1279,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation
                 return exception;
             }
 
-            var result = EvaluateExpressionInCurrentFrameContext(expression);
-            return result;
+            return EvaluateExpressionInCurrentFrameContext(expression);
         }
 
         protected virtual string MakeMemberAccessExpression(string left, string right)
