@@ -149,7 +149,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
             return new InjectedAgentDto.ResultData(retVal.ToArray());
         }
 
-        private static string GetDebbugerDisplayAttribute(PropertyInfo propertyInfo)
+        private static string GetDebuggerDisplayAttribute(PropertyInfo propertyInfo)
         {
             if (propertyInfo.PropertyType.GetCustomAttribute(typeof(DebuggerDisplayAttribute)) is DebuggerDisplayAttribute attribute)
             {
@@ -159,7 +159,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
             return null;
         }
 
-        private static string GetDebbugerDisplayAttribute(FieldInfo fieldInfo)
+        private static string GetDebuggerDisplayAttribute(FieldInfo fieldInfo)
         {
             if (fieldInfo.FieldType.GetCustomAttribute(typeof(DebuggerDisplayAttribute)) is DebuggerDisplayAttribute attribute)
             {
@@ -177,7 +177,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
             var getMethod = property.GetMethod;
             if (getMethod == null)
                 return null;
-            var attribute = GetDebbugerDisplayAttribute(property);
+            var attribute = GetDebuggerDisplayAttribute(property);
 
             return GetResultItem(
                 parentValue,
@@ -196,7 +196,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
         {
             if (field == null)
                 return null;
-            var attribute = GetDebbugerDisplayAttribute(field);
+            var attribute = GetDebuggerDisplayAttribute(field);
 
             return GetResultItem(
                 parentValue,
@@ -232,7 +232,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
                 if (!getterPredicate(getMethod))
                     continue;
 
-                var attribute = GetDebbugerDisplayAttribute(property);
+                var attribute = GetDebuggerDisplayAttribute(property);
 
                 yield return GetResultItem(
                     parentValue,
@@ -267,7 +267,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
                 if (field.Name.Contains("<") || field.Name.Contains(">"))
                     continue;
 
-                var attribute = GetDebbugerDisplayAttribute(field);
+                var attribute = GetDebuggerDisplayAttribute(field);
 
                 yield return GetResultItem(
                     parentValue,
@@ -470,9 +470,7 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
             var valueString = GetStringValueCore(value);
 
             // Remove control characters from the ToString value which are not allowed in XML.
-            var escapedValueString = new string(valueString.Where(c => !char.IsControl(c)).ToArray());
-
-            return escapedValueString;
+            return new string(valueString.Where(c => !char.IsControl(c)).ToArray());
         }
 
         private static bool CultureIsDifferent(string culture)

@@ -40,13 +40,13 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
             var corEval = process.Threads.Active.CorThread.CreateEval();
             var attribute = corEval.CreateValue(CorElementType.ELEMENT_TYPE_I4, null).CastToGenericValue();
             attribute.SetValue((int)allowedAttributes);
-            var managedParenValue = parentValue.CorValue.Type == CorElementType.ELEMENT_TYPE_VALUETYPE
+            var managedParentValue = parentValue.CorValue.Type == CorElementType.ELEMENT_TYPE_VALUETYPE
                 ? parentValue.Box()
                 : parentValue;
 
             ExpressionEvaluatorUtilities.MakeEvalFunctionCall(
                 process, corEval, evaluateMembersFunction.CorFunction,
-                new[] { managedParenValue.CorValue, attribute, culture }, cancellationToken);
+                new[] { managedParentValue.CorValue, attribute, culture }, cancellationToken);
 
             if (corEval.Result.Type == CorElementType.ELEMENT_TYPE_CLASS)
             {
@@ -187,10 +187,8 @@ namespace Veldevik.Scripter.Debugger.ExpressionEvaluation.AgentInjection
                     arrayListMetadataType = mdbgModule.Importer.GetType(arrayListType.Class.Token);
                 }
 
-                MDbgValue result = ExpressionEvaluatorUtilities.CreateNewObject(
+                return ExpressionEvaluatorUtilities.CreateNewObject(
                     process, arrayListType, arrayListMetadataType, Array.Empty<CorValue>());
-
-                return result;
             }
 
             MDbgValue GetNullValue()
