@@ -290,7 +290,7 @@ namespace Veldevik.Scripter.Debugger
             remote.SetClientPipeName(clientChannel);
             var server = new Server(clientChannel);
             InitializeKnownTypes(server.KnownTypes);
-            var control = new ScriptDebuggerRemoteControl(remote!);
+            var control = new ScriptDebuggerRemoteControl(remote);
             server.RegisterService<IScriptDebuggerRemoteControlClientCallback>(control);
             server.Start();
             ScriptRemoteControl = control;
@@ -302,7 +302,7 @@ namespace Veldevik.Scripter.Debugger
             string? ipcObjectUri = null, Func<string, int, NamedPipeServerStream>? pipeOpening = null)
         {
             ScriptRemoteControl = scriptControl;
-            var server = new EasyPipes.Server(ipcPortName ?? DefaultIpcPortName, pipeOpening);
+            var server = new Server(ipcPortName ?? DefaultIpcPortName, pipeOpening);
             InitializeKnownTypes(server.KnownTypes);
             server.RegisterService<IScriptDebuggerRemoteControlServer>(new ScriptDebuggerRemoteControlServer());
             server.Start();
